@@ -348,10 +348,13 @@ public sealed class ZDOMan
 
     public void DestroyZDO(ZDO zdo)
     {
-        _objects.Remove(zdo.m_uid);
+        if (!_objects.Remove(zdo.m_uid)) return;
         Dirty.Remove(zdo);
+        if (zdo.IsOwner()) Destroyed.Add(zdo.m_uid);
         zdo.Reset();
     }
+
+    internal readonly List<ZDOID> Destroyed = new();
 
     internal void Changed(ZDO zdo)
     {

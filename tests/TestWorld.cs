@@ -1,0 +1,70 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using BepInEx;
+using Homestead;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace Homestead.Tests
+{
+    /// <summary>
+    /// One side of the game in this process, started as the example starts it: the plug-in, the
+    /// game's scene, the network as host, and this side's player.
+    /// </summary>
+    internal sealed class TestWorld : IDisposable
+    {
+        internal readonly string Folder = Path.Combine(Path.GetTempPath(), "homestead-" + Guid.NewGuid().ToString("N"));
+        internal readonly int Port;
+        internal readonly HomesteadPlugin Plugin;
+        internal readonly Player Player;
+        private readonly GameObject _scene;
+        private Process _client;
+
+        internal TestWorld()
+        {
+            Directory.CreateDirectory(Folder);
+            Paths.ConfigPath = Path.Combine(Folder, "BepInEx", "config");
+            Plugin = new GameObject("BepInEx_Manager").AddComponent<HomesteadPlugin>();
+            _scene = GameScene.Load();
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            ZNet.instance.StartHost("127.0.0.1", Port);
+            Player = Game.instance.SpawnPlayer(Vector3.zero, "Host");
+        }
+
+        /// <summary>Starts the example as a client in its own process.</summary>
+        internal void StartClient()
+        {
+            string example = Path.Combine(AppContext.BaseDirectory, "HomesteadExample.dll");
+            _client = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" client 127.0.0.1 {Port}")
+            { WorkingDirectory = Folder, RedirectStandardOutput = true, UseShellExecute = false });
+        }
+
+        /// <summary>Runs frames until the condition holds; false after the time is up.</summary>
+        internal static bool RunUntil(Func<bool> condition, float seconds = 20f)
+        {
+            var clock = Stopwatch.StartNew();
+            while (clock.Elapsed.TotalSeconds < seconds)
+            {
+                EngineLoop.Tick();
+                if (condition()) return true;
+                Thread.Sleep(10);
+            }
+            return false;
+        }
+
+        public void Dispose()
+        {
+            if (_client != null && !_client.HasExited) _client.Kill();
+            Object.Destroy(Plugin.gameObject);
+            Object.Destroy(_scene);
+            Directory.Delete(Folder, true);
+        }
+    }
+}
