@@ -129,8 +129,10 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
 
+        /// <summary>The entry of the section and key, made on the first call.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            if (_entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> bound) return bound;
             T value = defaultValue;
             if (_stored.TryGetValue(section + "." + key, out string text))
             {
