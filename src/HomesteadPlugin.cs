@@ -30,6 +30,7 @@ namespace Homestead
             _harmony = new Harmony(PluginGuid);
             _harmony.PatchAll(typeof(HomesteadPlugin).Assembly);
             CraftFromCompat.Initialize(Logger);
+            ZoneBlueprintCommands.Register();
         }
 
         private void Update()
@@ -85,6 +86,10 @@ namespace Homestead
             ["hs_store_purchase_recovered"] = "A paid blueprint purchase was recovered.",
             ["hs_blueprint_confirmation_incomplete"] = "The blueprint confirmation could not be completed.",
             ["hs_store_payout_deposit_blocked"] = "Payout chests only give out.",
+            ["hs_plan_unset"] = "No blueprint is set.",
+            ["hs_plan_missing"] = "Missing:",
+            ["hs_plan_ready"] = "All materials are in place.",
+            ["hs_plan_built"] = "The plan is built.",
         };
 
         /// <summary>The text of the key, or the key itself when it has none.</summary>

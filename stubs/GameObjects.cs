@@ -314,6 +314,7 @@ public class Container : MonoBehaviour
 public class InventoryGrid : MonoBehaviour
 {
     public Inventory m_inventory;
+    public UnityEngine.UI.Scrollbar m_scrollbar;
 
     /// <summary>The text drawn over each grid slot, by slot index.</summary>
     public readonly Dictionary<int, string> m_slotLabels = new Dictionary<int, string>();
@@ -335,6 +336,7 @@ public class InventoryGui : MonoBehaviour
     {
         instance = this;
         m_containerGrid = gameObject.AddComponent<InventoryGrid>();
+        m_containerGrid.m_scrollbar = gameObject.AddComponent<UnityEngine.UI.Scrollbar>();
         m_playerGrid = gameObject.AddComponent<InventoryGrid>();
     }
 

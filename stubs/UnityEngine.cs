@@ -44,6 +44,15 @@ namespace UnityEngine
             return original is GameObject ? (T)(Object)clone : clone.GetComponent(original.GetType()) as T;
         }
 
+        /// <summary>A copy under the parent; it wakes only when the parent is active.</summary>
+        public static T Instantiate<T>(T original, Transform parent) where T : Object
+        {
+            GameObject clone = ((original as GameObject) ?? (original as Component).gameObject).Clone(parent);
+            clone.name = original.name + "(Clone)";
+            clone.AwakeTree();
+            return original is GameObject ? (T)(Object)clone : clone.GetComponent(original.GetType()) as T;
+        }
+
         internal static void Message(object target, string method)
         {
             MethodInfo info = null;
@@ -443,8 +452,11 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.UI
 {
-    /// <summary>The UI module's image; src/ only imports the namespace.</summary>
-    public class Image : UnityEngine.Behaviour { }
+    /// <summary>A scroll bar; 1 is the top of a vertical one.</summary>
+    public class Scrollbar : UnityEngine.Behaviour
+    {
+        public float value { get; set; } = 1f;
+    }
 }
 
 namespace UnityEngine.EventSystems

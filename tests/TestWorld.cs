@@ -1,12 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using BepInEx;
 using Homestead;
 using UnityEngine;
+using Xunit;
 using Object = UnityEngine.Object;
 
 namespace Homestead.Tests
@@ -37,6 +39,28 @@ namespace Homestead.Tests
             ZNet.instance.StartHost("127.0.0.1", Port);
             Player = Game.instance.SpawnPlayer(Vector3.zero, "Host");
         }
+
+        /// <summary>Gives this side's player a stack of the item.</summary>
+        internal void Give(string prefab, int amount)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            item.m_stack = amount;
+            Player.GetInventory().AddItem(item);
+        }
+
+        /// <summary>Saves a blueprint of the pieces, one unit apart, and sets its plan through the console.</summary>
+        internal Container PlacePlan(string name, params string[] pieces)
+        {
+            Directory.CreateDirectory(ZoneBlueprintCommands.BlueprintFolder);
+            var file = new ZoneBlueprintFile { Name = name };
+            for (int i = 0; i < pieces.Length; i++) file.Pieces.Add(new ZoneBlueprintFile.Entry { Prefab = pieces[i], X = i + 2 });
+            File.WriteAllText(Path.Combine(ZoneBlueprintCommands.BlueprintFolder, name + ".yaml"), HomesteadYaml.Serialize(file));
+            Assert.True(Terminal.instance.TryRunCommand("hs_plan " + name));
+            ZDO zdo = ZDOMan.instance.Objects.Last(o => o.GetPrefab() == ZoneBlueprintPlanChestPrefab.PrefabHash);
+            return ZNetScene.instance.FindInstance(zdo).GetComponent<Container>();
+        }
+
+        internal int Count(Inventory inventory, string prefab) => inventory.CountItems(prefab);
 
         /// <summary>Starts the example as a client in its own process.</summary>
         internal void StartClient()
