@@ -1,9 +1,12 @@
 // Plays the host program's part: creates the plug-in as BepInEx does, loads the game's scene,
 // starts the stand-in network as the host or as a client, spawns this side's player and runs
 // frames until stopped. Lines typed on its input go to the game's console (e.g. "hs_plan hut").
+// The player's hands are console commands too: "give <item> <amount>", "place <prefab> <x> <z>",
+// and on the nearest container "use", "use confirm" (with the confirm hotkey held), "stackall", "hover".
 // Usage: HomesteadExample host|client [address] [port]   (default 127.0.0.1 2456)
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.Threading;
 using Homestead;
 using UnityEngine;
@@ -17,6 +20,25 @@ GameScene.Load();
 if (mode == "host") ZNet.instance.StartHost(address, port);
 else ZNet.instance.StartClient(address, port);
 Game.instance.SpawnPlayer(Vector3.zero, mode == "host" ? "Host" : "Client");
+Player player = Player.m_localPlayer;
+Container Nearest() => ZDOMan.instance.Objects.Select(z => ZNetScene.instance.FindInstance(z)).Where(v => v)
+    .Select(v => v.GetComponent<Container>()).Where(c => c).OrderBy(c => (c.transform.position - player.transform.position).sqrMagnitude).FirstOrDefault();
+new Terminal.ConsoleCommand("give", "give <item> <amount>", a =>
+{
+    ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(a.Args[1]).GetComponent<ItemDrop>().m_itemData.Clone();
+    item.m_stack = int.Parse(a.Args[2]);
+    player.GetInventory().AddItem(item);
+});
+new Terminal.ConsoleCommand("place", "place <prefab> <x> <z>", a => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(a.Args[1]),
+    new Vector3(float.Parse(a.Args[2]), 0f, float.Parse(a.Args[3])), Quaternion.identity));
+new Terminal.ConsoleCommand("use", "use [confirm]", a =>
+{
+    if (a.Args.Length > 1) Input.Press(KeyCode.G);
+    Nearest()?.Interact(player, false, false);
+    Input.Release(KeyCode.G);
+});
+new Terminal.ConsoleCommand("stackall", "stackall", a => Nearest()?.StackAll());
+new Terminal.ConsoleCommand("hover", "hover", a => a.Context.AddString(Nearest()?.GetHoverText() ?? "No container is near."));
 Console.WriteLine($"Running as {mode} on {address}:{port}; Ctrl+C stops.");
 var typed = new ConcurrentQueue<string>();
 new Thread(() => { for (string line; (line = Console.ReadLine()) != null;) typed.Enqueue(line); }) { IsBackground = true }.Start();

@@ -121,6 +121,32 @@ namespace Homestead
             }
         }
 
+        /// <summary>Copies the blueprint into the store and writes the listing's draft.</summary>
+        internal static bool TrySaveDraft(string listing, string storedFile, ZoneBlueprintFile blueprint, string price, out string failure)
+        {
+            try
+            {
+                Directory.CreateDirectory(Path.Combine(StoreFolder, "drafts"));
+                File.WriteAllText(Path.Combine(StoreFolder, storedFile), HomesteadYaml.Serialize(blueprint));
+                File.WriteAllText(DraftPath(listing), HomesteadYaml.Serialize(new Dictionary<string, string>
+                    { ["Listing"] = listing, ["Blueprint"] = blueprint.Name, ["File"] = storedFile, ["Price"] = price }));
+                failure = "";
+                return true;
+            }
+            catch (Exception ex)
+            {
+                failure = "Could not save the store draft: " + ex.Message;
+                return false;
+            }
+        }
+
+        internal static void DeleteDraft(string listing)
+        {
+            if (listing.Length != 0 && File.Exists(DraftPath(listing))) File.Delete(DraftPath(listing));
+        }
+
+        internal static string DraftPath(string listing) => Path.Combine(StoreFolder, "drafts", Path.GetFileName(listing) + ".yaml");
+
         internal static bool TryLoadBlueprintFile(string file, out ZoneBlueprintFile blueprint, out string message)
         {
             blueprint = null;

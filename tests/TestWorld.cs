@@ -48,13 +48,23 @@ namespace Homestead.Tests
             Player.GetInventory().AddItem(item);
         }
 
-        /// <summary>Saves a blueprint of the pieces, one unit apart, and sets its plan through the console.</summary>
-        internal Container PlacePlan(string name, params string[] pieces)
+        /// <summary>Saves a blueprint of the pieces, one unit apart, in the player's blueprints folder.</summary>
+        internal static void SaveBlueprint(string name, params string[] pieces)
         {
             Directory.CreateDirectory(ZoneBlueprintCommands.BlueprintFolder);
             var file = new ZoneBlueprintFile { Name = name };
             for (int i = 0; i < pieces.Length; i++) file.Pieces.Add(new ZoneBlueprintFile.Entry { Prefab = pieces[i], X = i + 2 });
             File.WriteAllText(Path.Combine(ZoneBlueprintCommands.BlueprintFolder, name + ".yaml"), HomesteadYaml.Serialize(file));
+        }
+
+        /// <summary>Builds a piece of the scene's prefab as the player would place it.</summary>
+        internal static Container Place(string prefab, Vector3 at) =>
+            Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Container>();
+
+        /// <summary>Saves a blueprint of the pieces and sets its plan through the console.</summary>
+        internal Container PlacePlan(string name, params string[] pieces)
+        {
+            SaveBlueprint(name, pieces);
             Assert.True(Terminal.instance.TryRunCommand("hs_plan " + name));
             ZDO zdo = ZDOMan.instance.Objects.Last(o => o.GetPrefab() == ZoneBlueprintPlanChestPrefab.PrefabHash);
             return ZNetScene.instance.FindInstance(zdo).GetComponent<Container>();
