@@ -355,10 +355,33 @@ namespace Homestead
         internal static void HandleResponse(ZoneBlueprintStoreRpcEnvelope result)
         {
             if (Player.m_localPlayer) Player.m_localPlayer.Message(result.Message);
+            // A bought blueprint waits as a paid receipt; polling starts over to fetch it.
+            if (result.Success) ZoneBlueprintPurchaseDelivery.Reset();
         }
 
+        /// <summary>
+        /// Saves a delivered blueprint in the buyer's blueprints folder under its name and
+        /// acknowledges it; what cannot be saved stays pending and is fetched again.
+        /// </summary>
         internal static void HandlePurchasedBlueprint(ZoneBlueprintStorePurchaseCompleteResponse result)
         {
+            if (Player.m_localPlayer && result.Message.Length != 0) Player.m_localPlayer.Message(result.Message);
+            string name = Path.GetFileName(result.Name ?? "");
+            try
+            {
+                if (!result.Success || name.Length == 0 || result.BlueprintPayload == null || result.BlueprintPayload.Length == 0
+                    || HomesteadYaml.Deserialize<ZoneBlueprintFile>(System.Text.Encoding.UTF8.GetString(result.BlueprintPayload)) == null)
+                    throw new InvalidDataException("The purchased blueprint arrived empty.");
+                Directory.CreateDirectory(ZoneBlueprintCommands.BlueprintFolder);
+                File.WriteAllBytes(Path.Combine(ZoneBlueprintCommands.BlueprintFolder, name + ".yaml"), result.BlueprintPayload);
+            }
+            catch (Exception ex)
+            {
+                HomesteadPlugin.HomesteadLogger.LogWarning("Could not save the purchased blueprint " + name + ": " + ex.Message);
+                ZoneBlueprintPurchaseDelivery.ScheduleRetry(result.ReceiptId);
+                return;
+            }
+            ZoneBlueprintPurchaseDelivery.Saved(result);
         }
     }
 }

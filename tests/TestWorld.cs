@@ -72,13 +72,27 @@ namespace Homestead.Tests
 
         internal int Count(Inventory inventory, string prefab) => inventory.CountItems(prefab);
 
-        /// <summary>Starts the example as a client in its own process.</summary>
+        /// <summary>The client's folder; its BepInEx config lies under it.</summary>
+        internal string ClientFolder => Path.Combine(Folder, "client");
+        private readonly System.Collections.Concurrent.ConcurrentQueue<string> _clientOutput = new System.Collections.Concurrent.ConcurrentQueue<string>();
+
+        /// <summary>Starts the example as a client in its own process, in its own folder.</summary>
         internal void StartClient()
         {
+            Directory.CreateDirectory(ClientFolder);
             string example = Path.Combine(AppContext.BaseDirectory, "HomesteadExample.dll");
             _client = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" client 127.0.0.1 {Port}")
-            { WorkingDirectory = Folder, RedirectStandardOutput = true, UseShellExecute = false });
+            { WorkingDirectory = ClientFolder, RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false });
+            _client.OutputDataReceived += (_, line) => { if (line.Data != null) _clientOutput.Enqueue(line.Data); };
+            _client.BeginOutputReadLine();
         }
+
+        /// <summary>Types a line into the client's console.</summary>
+        internal void Client(string line) { _client.StandardInput.WriteLine(line); _client.StandardInput.Flush(); }
+
+        internal string ClientLog => string.Join("\n", _clientOutput);
+
+        internal bool ClientSaid(string text) => _clientOutput.Any(line => line.Contains(text));
 
         /// <summary>Runs frames until the condition holds; false after the time is up.</summary>
         internal static bool RunUntil(Func<bool> condition, float seconds = 20f)

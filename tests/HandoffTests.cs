@@ -1,0 +1,40 @@
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace Homestead.Tests
+{
+    public class HandoffTests
+    {
+        private static ZDO Purchase() => ZDOMan.instance.Objects.FirstOrDefault(o => o.GetPrefab() == ZoneBlueprintStoreChestPrefab.PurchasePrefabHash);
+
+        // The host prices "hut"; the client's purchase chest is paid and confirmed on the client,
+        // handed to the host, which takes it and confirms; the client is told, fetches the paid
+        // receipt, saves the blueprint and acknowledges it.
+        [Fact]
+        public void ClientPurchaseIsConfirmedByTheHostAndDelivered()
+        {
+            using var world = new TestWorld();
+            TestWorld.SaveBlueprint("hut", "wood_wall");
+            Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
+            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
+            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:3 Stone:2"));
+            world.StartClient();
+            Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
+            world.Client("place piece_chest_blueprint_store_purchase 2 0");
+            Assert.True(TestWorld.RunUntil(() => Purchase()?.GetString("hs_store_listing").Length > 0));
+            world.Client("give Wood 3"); world.Client("give Stone 2"); world.Client("stackall");
+            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_paid").Length > 0), world.ClientLog);
+            world.Client("use confirm");
+
+            Assert.True(TestWorld.RunUntil(() => world.ClientSaid("The blueprint is bought.")), world.ClientLog);
+            Assert.Equal(ZNet.GetUID(), Purchase().GetOwner());
+            Assert.True(Purchase().GetBool("hs_store_confirmed"));
+            Assert.Equal(3, world.Count(payout.GetInventory(), "Wood"));
+            string file = Path.Combine(world.ClientFolder, "BepInEx", "config", "Homestead", "blueprints", "hut.yaml");
+            Assert.True(TestWorld.RunUntil(() => File.Exists(file) && ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Count == 0, 30f));
+            Assert.Equal("hut", HomesteadYaml.Deserialize<ZoneBlueprintFile>(File.ReadAllText(file)).Name);
+        }
+    }
+}
