@@ -36,5 +36,39 @@ namespace Homestead.Tests
             Assert.True(TestWorld.RunUntil(() => File.Exists(file) && ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Count == 0, 30f));
             Assert.Equal("hut", HomesteadYaml.Deserialize<ZoneBlueprintFile>(File.ReadAllText(file)).Name);
         }
+    
+        // A paid receipt waiting on the host is fetched by its buyer's client when it connects,
+        // saved and acknowledged; receipts of another world or another player stay unseen.
+        [Fact]
+        public void PendingReceiptIsRecoveredByItsBuyerOnly()
+        {
+            using var world = new TestWorld();
+            Directory.CreateDirectory(ZoneBlueprintStoreDraftRepository.StoreFolder);
+            File.WriteAllText(Path.Combine(ZoneBlueprintStoreDraftRepository.StoreFolder, "tower.yaml"),
+                HomesteadYaml.Serialize(new ZoneBlueprintFile { Name = "tower" }));
+            world.StartClient();
+            ZDO buyer = null;
+            // The catalog is written as soon as the client's player is known, before its first poll is answered.
+            Assert.True(TestWorld.RunUntil(() =>
+            {
+                buyer = ZDOMan.instance.Objects.FirstOrDefault(o => o.GetOwner() != ZNet.GetUID() && o.GetLong(ZDOVars.s_playerID) != 0L);
+                if (buyer == null) return false;
+                long id = buyer.GetLong(ZDOVars.s_playerID), worldId = ZNet.instance.GetWorldUID();
+                ZonePurchaseReceipt Receipt(string name, long receiptWorld, long player) => new ZonePurchaseReceipt { Paid = true, World = receiptWorld,
+                    Buyer = player, Platform = "Player_" + player, BlueprintFile = "tower.yaml", Name = name };
+                var catalog = new ZoneBlueprintStoreCatalog();
+                catalog.PendingDeliveries.Add(Receipt("otherworld", worldId + 1, id));
+                catalog.PendingDeliveries.Add(Receipt("tower", worldId, id));
+                catalog.PendingDeliveries.Add(Receipt("otherplayer", worldId, id + 1));
+                Assert.True(ZoneBlueprintStoreDraftRepository.TrySaveCatalogImmediate(catalog, out _));
+                return true;
+            }));
+            string folder = Path.Combine(world.ClientFolder, "BepInEx", "config", "Homestead", "blueprints");
+            Assert.True(TestWorld.RunUntil(() => ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Count == 2, 30f), world.ClientLog);
+            Assert.Equal(new[] { "tower.yaml" }, Directory.GetFiles(folder).Select(Path.GetFileName).ToArray());
+            Assert.Equal(new[] { "otherworld", "otherplayer" },
+                ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Select(r => r.Name).ToArray());
+            Assert.True(TestWorld.RunUntil(() => world.ClientSaid("A paid blueprint purchase was recovered.")));
+        }
     }
 }

@@ -93,6 +93,22 @@ namespace Homestead.Tests
             Assert.Empty(ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries);
         }
 
+        // Paid in full, but asked for by another buyer: refused, and nothing moves.
+        [Fact]
+        public void ConfirmForAnotherBuyerIsRefused()
+        {
+            using var world = new TestWorld();
+            var (_, purchase, payout) = OpenStore(world);
+            world.Give("Wood", 3); world.Give("Stone", 2);
+            purchase.StackAll();
+            ZDO zdo = purchase.GetComponent<ZNetView>().GetZDO();
+            ZoneBlueprintStorePurchaseAction.ExecuteConfirm(zdo.GetString("hs_store_listing"), world.Player.GetPlayerID() + 1, "Other", 0L, null,
+                out ZoneBlueprintStoreRpcEnvelope failure, zdo.GetString("hs_store_offer"), zdo.m_uid, Vector3.zero);
+            Assert.False(failure.Success);
+            Assert.Equal(0, payout.GetInventory().NrOfItems());
+            Assert.False(zdo.GetBool("hs_store_confirmed"));
+        }
+
         // The payout chest refuses Stack All with a message and keeps what it holds.
         [Fact]
         public void PayoutChestRefusesDeposits()
