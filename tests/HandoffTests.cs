@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -69,6 +70,45 @@ namespace Homestead.Tests
             Assert.Equal(new[] { "otherworld", "otherplayer" },
                 ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Select(r => r.Name).ToArray());
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("A paid blueprint purchase was recovered.")));
+        }
+    
+        // On a client, an answer to its hand-off whose hash does not match is ignored and the chest
+        // stays frozen and owned; the host's own answer then unfreezes it, gives it to the host
+        // and is shown.
+        [Fact]
+        public void AnswerWithAnotherHashIsIgnored()
+        {
+            using var world = new TestWorld(asClient: true);
+            Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetServerPeer()?.IsReady() == true));
+            TestWorld.SaveBlueprint("hut", "wood_wall");
+            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
+            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:1"));
+            Container purchase = TestWorld.Place("piece_chest_blueprint_store_purchase", new Vector3(2, 0, 0));
+            ZDO zdo = purchase.GetComponent<ZNetView>().GetZDO();
+            world.Give("Wood", 1);
+            Assert.True(TestWorld.RunUntil(() => { purchase.StackAll(); return zdo.GetString("hs_store_paid").Length > 0; }));
+            Assert.True(TestWorld.RunUntil(() =>
+            {
+                Input.Press(KeyCode.G);
+                try { return purchase.Interact(world.Player, false, false); }
+                finally { Input.Release(KeyCode.G); }
+            }));
+
+            const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+            object request = typeof(ZoneBlueprintPurchaseHandoff).GetField("_client", hidden).GetValue(null);
+            var answer = new ZPackage();
+            answer.Write((string)request.GetType().GetField("Nonce", hidden).GetValue(request)); answer.Write("another hash");
+            answer.Write(zdo.m_uid); answer.Write(42L); answer.Write((ushort)(zdo.OwnerRevision + 1)); answer.Write(false);
+            answer.Write(HomesteadYaml.Serialize(ZoneBlueprintStoreDtos.Status("confirm", true, "Forged"))); answer.Write(new byte[0]);
+            typeof(ZoneBlueprintPurchaseHandoff).GetMethod("ReceiveResponse", hidden)
+                .Invoke(null, new object[] { ZNet.instance.GetServerPeer(), new ZPackage(answer.GetArray()) });
+            Assert.True(ZoneBlueprintPurchaseHandoff.IsFrozen(purchase));
+            Assert.Equal(ZNet.GetUID(), zdo.GetOwner());
+            Assert.DoesNotContain("Forged", world.Player.m_messages);
+
+            Assert.True(TestWorld.RunUntil(() => !ZoneBlueprintPurchaseHandoff.IsFrozen(purchase)));
+            Assert.Equal(ZNet.instance.GetServerPeer().m_uid, zdo.GetOwner());
+            Assert.Contains("The seller has no payout chest.", world.Player.m_messages);
         }
     }
 }

@@ -26,7 +26,8 @@ namespace Homestead.Tests
         private readonly GameObject _scene;
         private Process _client;
 
-        internal TestWorld()
+        /// <param name="asClient">This side joins the example started as host instead of hosting.</param>
+        internal TestWorld(bool asClient = false)
         {
             Directory.CreateDirectory(Folder);
             Paths.ConfigPath = Path.Combine(Folder, "BepInEx", "config");
@@ -36,7 +37,8 @@ namespace Homestead.Tests
             probe.Start();
             Port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            ZNet.instance.StartHost("127.0.0.1", Port);
+            if (asClient) { StartClient("host"); ZNet.instance.StartClient("127.0.0.1", Port); }
+            else ZNet.instance.StartHost("127.0.0.1", Port);
             Player = Game.instance.SpawnPlayer(Vector3.zero, "Host");
         }
 
@@ -76,12 +78,12 @@ namespace Homestead.Tests
         internal string ClientFolder => Path.Combine(Folder, "client");
         private readonly System.Collections.Concurrent.ConcurrentQueue<string> _clientOutput = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
-        /// <summary>Starts the example as a client in its own process, in its own folder.</summary>
-        internal void StartClient()
+        /// <summary>Starts the example as a client (or host) in its own process, in its own folder.</summary>
+        internal void StartClient(string mode = "client")
         {
             Directory.CreateDirectory(ClientFolder);
             string example = Path.Combine(AppContext.BaseDirectory, "HomesteadExample.dll");
-            _client = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" client 127.0.0.1 {Port}")
+            _client = Process.Start(new ProcessStartInfo("dotnet", $"\"{example}\" {mode} 127.0.0.1 {Port}")
             { WorkingDirectory = ClientFolder, RedirectStandardOutput = true, RedirectStandardInput = true, UseShellExecute = false });
             _client.OutputDataReceived += (_, line) => { if (line.Data != null) _clientOutput.Enqueue(line.Data); };
             _client.BeginOutputReadLine();
