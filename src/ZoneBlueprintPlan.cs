@@ -292,6 +292,8 @@ namespace Homestead
         {
             if (!EnsurePlan()) return;
             if (Confirmed) { DestroyPreview(); return; }
+            // The mesh-merge setting changed: the preview is built again under the new setting.
+            if (_preview && !_preview.SettingsMatch) DestroyPreview();
             HashSet<int> ready = ReadyPieces();
             if (!_preview)
             {
@@ -342,19 +344,69 @@ namespace Homestead
         }
     }
 
+    /// <summary>The looks of blueprint pieces: copies of their prefabs' meshes and renderers only.</summary>
     internal static class ZoneBlueprintVisuals
     {
-        internal static GameObject CreateEntryVisual(ZoneBlueprintFile.Entry entry, GameObject prefab, Transform parent) => null;
+        /// <summary>
+        /// The piece's meshes and renderers, without colliders or game logic, placed where the
+        /// piece goes under the parent; null when the prefab is missing.
+        /// </summary>
+        internal static GameObject CreateEntryVisual(ZoneBlueprintFile.Entry entry, GameObject prefab, Transform parent)
+        {
+            if (!prefab) return null;
+            var visual = new GameObject(prefab.name);
+            visual.transform.SetParent(parent, false);
+            visual.transform.localPosition = new Vector3(entry.X, entry.Y, entry.Z);
+            visual.transform.localRotation = Quaternion.Euler(0f, entry.Rotation, 0f);
+            foreach (MeshRenderer source in prefab.GetComponentsInChildren<MeshRenderer>(true))
+            {
+                if (!source.TryGetComponent(out MeshFilter filter)) continue;
+                GameObject part = visual;
+                if (source.gameObject != prefab)
+                {
+                    part = new GameObject(source.name);
+                    part.transform.SetParent(visual.transform, false);
+                    part.transform.localPosition = source.transform.localPosition;
+                    part.transform.localRotation = source.transform.localRotation;
+                    part.transform.localScale = source.transform.localScale;
+                }
+                part.AddComponent<MeshFilter>().sharedMesh = filter.sharedMesh;
+                part.AddComponent<MeshRenderer>().sharedMaterials = source.sharedMaterials;
+            }
+            return visual;
+        }
 
-        internal static GameObject CreateBlueprintVisualRoot(ZoneBlueprintFile blueprint, string objectName) => new GameObject(objectName);
+        /// <summary>One root with a direct child per piece, in the file's order; a missing prefab leaves an empty child.</summary>
+        internal static GameObject CreateBlueprintVisualRoot(ZoneBlueprintFile blueprint, string objectName)
+        {
+            var root = new GameObject(objectName);
+            foreach (ZoneBlueprintFile.Entry entry in blueprint.Pieces)
+            {
+                GameObject prefab = ZNetScene.instance ? ZNetScene.instance.GetPrefab(entry.Prefab) : null;
+                if (CreateEntryVisual(entry, prefab, root.transform)) continue;
+                new GameObject(entry.Prefab).transform.SetParent(root.transform, false);
+            }
+            return root;
+        }
     }
 
     internal static class ZoneBlueprintGhostOwner
     {
-        internal static Material CreateGhostMaterial(Material source, Color color) => null;
+        /// <summary>A transparent copy of the source material (or a plain one) in the ghost colour.</summary>
+        internal static Material CreateGhostMaterial(Material source, Color color)
+        {
+            Material ghost = source ? new Material(source) : new Material(Shader.Find("Standard"));
+            ghost.name = "HomesteadGhost_" + (source ? source.name : "Plain");
+            ghost.color = color;
+            // The standard shader's transparent mode, drawn in the transparent queue.
+            ghost.SetFloat("_Mode", 3f);
+            ghost.renderQueue = 3000;
+            return ghost;
+        }
 
         internal static void CopyGhostAlbedo(Material source, Material ghost)
         {
+            ghost.mainTexture = source.mainTexture;
         }
     }
 

@@ -109,6 +109,8 @@ namespace Homestead
         private const float ListingRange = 10f;
         private ZNetView _view;
         private Container _container;
+        private GameObject _preview;
+        private string _previewFile = "";
 
         private void Awake()
         {
@@ -122,7 +124,29 @@ namespace Homestead
 
         private void Update()
         {
-            if (IsPurchaseChest() && TryGetZdo(out ZDO zdo) && zdo.IsOwner() && zdo.GetString("hs_store_listing").Length == 0) AdoptNearestListing(zdo);
+            if (!TryGetZdo(out ZDO zdo)) return;
+            if (IsPurchaseChest() && zdo.IsOwner() && zdo.GetString("hs_store_listing").Length == 0) AdoptNearestListing(zdo);
+            string file = zdo.GetString("hs_store_blueprint_file");
+            if (file != _previewFile) ShowPreview(file);
+        }
+
+        /// <summary>
+        /// The listed blueprint's ghost stands at the chest; it is made as a moving preview and
+        /// locked once it stands there. A chest whose store copy is not on this side shows none.
+        /// </summary>
+        private void ShowPreview(string file)
+        {
+            if (_preview) Destroy(_preview);
+            _previewFile = file;
+            if (file.Length == 0 || !ZoneBlueprintStoreDraftRepository.TryLoadBlueprintFile(file, out ZoneBlueprintFile blueprint, out _)) return;
+            _preview = ZoneBlueprintPlanPreview.CreateStorePreview(blueprint, "HomesteadStorePreview", true);
+            _preview.transform.SetParent(transform, false);
+            _preview.GetComponent<ZoneBlueprintPlanPreview>().LockStorePreview();
+        }
+
+        private void OnDestroy()
+        {
+            if (_preview) Destroy(_preview);
         }
 
         internal bool TryGetZdo(out ZDO zdo)

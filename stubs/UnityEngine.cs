@@ -347,17 +347,20 @@ namespace UnityEngine
         public static Shader Find(string name) => new Shader { name = name };
     }
 
+    public class Texture : Object { }
+
     public sealed class Material : Object
     {
         private readonly Dictionary<int, Vector4> _vectors = new Dictionary<int, Vector4>();
         private readonly Dictionary<string, float> _floats = new Dictionary<string, float>();
 
         public Material(Shader shader) { this.shader = shader; name = shader ? shader.name : ""; }
-        public Material(Material source) { shader = source.shader; color = source.color; renderQueue = source.renderQueue; name = source.name; }
+        public Material(Material source) { shader = source.shader; color = source.color; renderQueue = source.renderQueue; name = source.name; mainTexture = source.mainTexture; }
 
         public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public int renderQueue { get; set; } = 2000;
+        public Texture mainTexture { get; set; }
         public float GetFloat(string property) => _floats.TryGetValue(property, out float value) ? value : 0f;
         public void SetFloat(string property, float value) => _floats[property] = value;
         public void SetVector(int id, Vector4 value) => _vectors[id] = value;
