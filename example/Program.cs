@@ -2,12 +2,17 @@
 // starts the stand-in network as the host or as a client, spawns this side's player and runs
 // frames until stopped. Lines typed on its input go to the game's console (e.g. "hs_plan hut").
 // The player's hands are console commands too: "give <item> <amount>", "place <prefab> <x> <z>",
-// and on the nearest container "use", "use confirm" (with the confirm hotkey held), "stackall", "hover".
-// Usage: HomesteadExample host|client [address] [port]   (default 127.0.0.1 2456)
+// and on the nearest container "use", "use confirm" (with the confirm hotkey held), "stackall", "hover";
+// "close" closes the open chest.
+// With "craftfrom" after them, the stand-in CraftFrom add-on is installed, registered as BepInEx
+// registers a plug-in loaded before this one.
+// Usage: HomesteadExample host|client [address] [port] [craftfrom]   (default 127.0.0.1 2456)
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
+using BepInEx;
+using BepInEx.Bootstrap;
 using Homestead;
 using UnityEngine;
 
@@ -15,7 +20,10 @@ string mode = args.Length > 0 ? args[0] : "host";
 string address = args.Length > 1 ? args[1] : "127.0.0.1";
 int port = args.Length > 2 ? int.Parse(args[2]) : 2456;
 
-new GameObject("BepInEx_Manager").AddComponent<HomesteadPlugin>();
+var manager = new GameObject("BepInEx_Manager");
+if (args.Contains("craftfrom"))
+    Chainloader.PluginInfos["zenritor.CraftFrom"] = new PluginInfo { Instance = manager.AddComponent<CraftFrom.CraftFromPlugin>() };
+manager.AddComponent<HomesteadPlugin>();
 GameScene.Load();
 if (mode == "host") ZNet.instance.StartHost(address, port);
 else ZNet.instance.StartClient(address, port);
@@ -38,6 +46,7 @@ new Terminal.ConsoleCommand("use", "use [confirm]", a =>
     Input.Release(KeyCode.G);
 });
 new Terminal.ConsoleCommand("stackall", "stackall", a => Nearest()?.StackAll());
+new Terminal.ConsoleCommand("close", "close", a => InventoryGui.instance.Hide());
 new Terminal.ConsoleCommand("hover", "hover", a => a.Context.AddString(Nearest()?.GetHoverText() ?? "No container is near."));
 Console.WriteLine($"Running as {mode} on {address}:{port}; Ctrl+C stops.");
 var typed = new ConcurrentQueue<string>();

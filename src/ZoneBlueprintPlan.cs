@@ -275,7 +275,7 @@ namespace Homestead
                 {
                     if (left <= 0) break;
                     if (!item.m_dropPrefab || item.m_dropPrefab.name != requirement.PrefabName || item.m_shared.m_questItem
-                        || player.IsItemEquiped(item)) continue;
+                        || player.IsItemEquiped(item) || CraftFromCompat.IsAvailable && !CraftFromCompat.IsPlainItem(item)) continue;
                     ItemDrop.ItemData moving = item.Clone();
                     moving.m_stack = Math.Min(left, item.m_stack);
                     int wanted = moving.m_stack;

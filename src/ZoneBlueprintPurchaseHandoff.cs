@@ -699,6 +699,7 @@ internal static class ZoneBlueprintPurchaseHandoff
         _resultBytes = 0; _world = 0; _processing = false; _preparing = null;
         CapableServers.Clear(); HelloAttempts.Clear(); ZoneBlueprintPurchaseDelivery.ResetPeers();
         ZoneBlueprintPurchaseDelivery.Reset();
+        CraftFromCompat.Reset();
     }
 
     /// <summary>

@@ -280,7 +280,7 @@ namespace Homestead
                     foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToList())
                     {
                         if (left <= 0 || !item.m_dropPrefab || item.m_dropPrefab.name != requirement.PrefabName || item.m_shared.m_questItem
-                            || player.IsItemEquiped(item)) continue;
+                            || player.IsItemEquiped(item) || CraftFromCompat.IsAvailable && !CraftFromCompat.IsPlainItem(item)) continue;
                         int taken = Math.Min(left, item.m_stack);
                         inventory.RemoveItem(item, taken);
                         left -= taken;

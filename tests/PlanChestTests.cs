@@ -6,12 +6,13 @@ namespace Homestead.Tests
 {
     public class PlanChestTests
     {
-        // A wall (2 wood) and a floor (6 stone): hover lists both, and opening the chest pulls
-        // only those from the player before it opens.
+        // A wall (2 wood) and a floor (6 stone): hover lists both, and without the CraftFrom
+        // add-on opening the chest pulls only those from the player at once before it opens.
         [Fact]
         public void HoverListsMissingAndOpenPullsOnlyThem()
         {
             using var world = new TestWorld();
+            Assert.False(CraftFromCompat.IsInstalled || CraftFromCompat.IsAvailable);
             Container chest = world.PlacePlan("hut", "wood_wall", "stone_floor");
             string hover = chest.GetHoverText();
             Assert.Contains("hut", hover);

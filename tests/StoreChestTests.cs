@@ -13,7 +13,7 @@ namespace Homestead.Tests
 
         // The seller prices "hut" at 3 wood and 2 stone through the price chest's editor; a
         // purchase chest beside it takes that listing.
-        private static (Container price, Container purchase, Container payout) OpenStore(TestWorld world)
+        internal static (Container price, Container purchase, Container payout) OpenStore(TestWorld world)
         {
             TestWorld.SaveBlueprint("hut", "wood_wall");
             Container price = TestWorld.Place(Price, new Vector3(5, 0, 0));

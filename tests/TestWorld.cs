@@ -6,6 +6,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using BepInEx;
+using BepInEx.Bootstrap;
 using Homestead;
 using UnityEngine;
 using Xunit;
@@ -27,11 +28,14 @@ namespace Homestead.Tests
         private Process _client;
 
         /// <param name="asClient">This side joins the example started as host instead of hosting.</param>
-        internal TestWorld(bool asClient = false)
+        /// <param name="craftFrom">The stand-in CraftFrom add-on is installed, as the example's "craftfrom" installs it.</param>
+        internal TestWorld(bool asClient = false, bool craftFrom = false)
         {
             Directory.CreateDirectory(Folder);
             Paths.ConfigPath = Path.Combine(Folder, "BepInEx", "config");
-            Plugin = new GameObject("BepInEx_Manager").AddComponent<HomesteadPlugin>();
+            var manager = new GameObject("BepInEx_Manager");
+            if (craftFrom) Chainloader.PluginInfos[CraftFromCompat.PluginGuid] = new PluginInfo { Instance = manager.AddComponent<CraftFrom.CraftFromPlugin>() };
+            Plugin = manager.AddComponent<HomesteadPlugin>();
             _scene = GameScene.Load();
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -113,6 +117,7 @@ namespace Homestead.Tests
         {
             if (_client != null && !_client.HasExited) _client.Kill();
             Object.Destroy(Plugin.gameObject);
+            Chainloader.PluginInfos.Remove(CraftFromCompat.PluginGuid);
             Object.Destroy(_scene);
             Directory.Delete(Folder, true);
         }
