@@ -274,8 +274,7 @@ namespace Homestead
                 foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().ToList())
                 {
                     if (left <= 0) break;
-                    if (!item.m_dropPrefab || item.m_dropPrefab.name != requirement.PrefabName || item.m_shared.m_questItem
-                        || player.IsItemEquiped(item) || CraftFromCompat.IsAvailable && !CraftFromCompat.IsPlainItem(item)) continue;
+                    if (!CanTake(player, item, requirement.PrefabName)) continue;
                     ItemDrop.ItemData moving = item.Clone();
                     moving.m_stack = Math.Min(left, item.m_stack);
                     int wanted = moving.m_stack;
@@ -286,6 +285,14 @@ namespace Homestead
             }
             Touch();
         }
+
+        /// <summary>
+        /// Whether a chest may take the item as the named material: no quest or equipped items,
+        /// and only plain items while CraftFrom is available.
+        /// </summary>
+        internal static bool CanTake(Player player, ItemDrop.ItemData item, string prefabName) =>
+            item.m_dropPrefab && item.m_dropPrefab.name == prefabName && !item.m_shared.m_questItem
+            && !player.IsItemEquiped(item) && (!CraftFromCompat.IsAvailable || CraftFromCompat.IsPlainItem(item));
 
         /// <summary>Keeps the preview in step with the plan and the chest's materials.</summary>
         internal void Touch()
@@ -318,7 +325,7 @@ namespace Homestead
             return $"{_planName}\n{state}\n[E] Open\n[{BlueprintConfig.ChestConfirmHotkey} + E] Confirm";
         }
 
-        private static string Describe(List<ZoneBlueprintRequirement> requirements) =>
+        internal static string Describe(IEnumerable<ZoneBlueprintRequirement> requirements) =>
             string.Join(", ", requirements.Select(requirement => requirement.PrefabName + " x" + requirement.Amount));
 
         /// <summary>Labels the free slots of the open chest's grid with what is still missing.</summary>

@@ -175,9 +175,6 @@ namespace Homestead
                 Amount = price.Value - (paid.TryGetValue(price.Key, out int amount) ? amount : 0) }).Where(r => r.Amount > 0).ToList();
         }
 
-        private static string Describe(IEnumerable<ZoneBlueprintRequirement> items) =>
-            string.Join(", ", items.Select(item => item.PrefabName + " x" + item.Amount));
-
         /// <summary>The seller's offer: the blueprint is copied to the store and the listing saved as a draft.</summary>
         internal bool TrySetOffer(string blueprint, Dictionary<string, int> price, out string message)
         {
@@ -279,8 +276,7 @@ namespace Homestead
                 foreach (Inventory inventory in new[] { _container.GetInventory(), player.GetInventory() })
                     foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToList())
                     {
-                        if (left <= 0 || !item.m_dropPrefab || item.m_dropPrefab.name != requirement.PrefabName || item.m_shared.m_questItem
-                            || player.IsItemEquiped(item) || CraftFromCompat.IsAvailable && !CraftFromCompat.IsPlainItem(item)) continue;
+                        if (left <= 0 || !ZoneBlueprintPlanAnchor.CanTake(player, item, requirement.PrefabName)) continue;
                         int taken = Math.Min(left, item.m_stack);
                         inventory.RemoveItem(item, taken);
                         left -= taken;
@@ -297,12 +293,12 @@ namespace Homestead
             var price = ReadAmounts(zdo, "hs_store_price_payload").Select(p => new ZoneBlueprintRequirement { PrefabName = p.Key, Amount = p.Value });
             if (IsPayoutChest()) return HomesteadLocalization.Text("hs_store_payout") + "\n[E] Open";
             if (blueprint.Length == 0) return HomesteadLocalization.Text(IsPriceChest() ? "hs_store_unpriced" : "hs_store_no_listing") + (IsPriceChest() ? "\n[E] Set price" : "");
-            string text = blueprint + "\n" + HomesteadLocalization.Text("hs_store_price") + " " + Describe(price);
+            string text = blueprint + "\n" + HomesteadLocalization.Text("hs_store_price") + " " + ZoneBlueprintPlanAnchor.Describe(price);
             if (IsPriceChest()) return text + "\n[E] Set price";
             List<ZoneBlueprintRequirement> missing = Missing();
             return text + "\n" + (zdo.GetBool("hs_store_confirmed") ? HomesteadLocalization.Text("hs_store_purchase_confirmed")
                 : missing.Count == 0 ? HomesteadLocalization.Text("hs_store_paid")
-                : HomesteadLocalization.Text("hs_plan_missing") + " " + Describe(missing))
+                : HomesteadLocalization.Text("hs_plan_missing") + " " + ZoneBlueprintPlanAnchor.Describe(missing))
                 + $"\n[E] Open\n[{BlueprintConfig.ChestConfirmHotkey} + E] Confirm";
         }
 
