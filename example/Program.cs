@@ -2,8 +2,9 @@
 // starts the stand-in network as the host or as a client, spawns this side's player and runs
 // frames until stopped. Lines typed on its input go to the game's console (e.g. "hs_plan hut").
 // The player's hands are console commands too: "give <item> <amount>", "place <prefab> <x> <z>",
-// and on the nearest container "use", "use confirm" (with the confirm hotkey held), "stackall", "hover";
-// "close" closes the open chest.
+// "move <x> <z>", and on the nearest container "use", "use confirm" (with the confirm hotkey held),
+// "stackall", "hover" and "remove" (as the hammer removes a piece); "takeall" empties the open chest
+// into the player and "close" closes it. The inventory screen prints what it shows as that changes.
 // With "craftfrom" after them, the stand-in CraftFrom add-on is installed, registered as BepInEx
 // registers a plug-in loaded before this one.
 // Usage: HomesteadExample host|client [address] [port] [craftfrom]   (default 127.0.0.1 2456)
@@ -39,6 +40,12 @@ new Terminal.ConsoleCommand("give", "give <item> <amount>", a =>
 });
 new Terminal.ConsoleCommand("place", "place <prefab> <x> <z>", a => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(a.Args[1]),
     new Vector3(float.Parse(a.Args[2]), 0f, float.Parse(a.Args[3])), Quaternion.identity));
+new Terminal.ConsoleCommand("move", "move <x> <z>", a =>
+{
+    var to = new Vector3(float.Parse(a.Args[1]), 0f, float.Parse(a.Args[2]));
+    player.transform.position = to;
+    player.GetComponent<ZNetView>().GetZDO().SetPosition(to);
+});
 new Terminal.ConsoleCommand("use", "use [confirm]", a =>
 {
     if (a.Args.Length > 1) Input.Press(KeyCode.G);
@@ -46,6 +53,8 @@ new Terminal.ConsoleCommand("use", "use [confirm]", a =>
     Input.Release(KeyCode.G);
 });
 new Terminal.ConsoleCommand("stackall", "stackall", a => Nearest()?.StackAll());
+new Terminal.ConsoleCommand("takeall", "takeall", a => { if (InventoryGui.instance.m_currentContainer) InventoryGui.instance.m_currentContainer.TakeAll(player); });
+new Terminal.ConsoleCommand("remove", "remove", a => Nearest()?.GetComponent<WearNTear>().Destroy());
 new Terminal.ConsoleCommand("close", "close", a => InventoryGui.instance.Hide());
 new Terminal.ConsoleCommand("hover", "hover", a => a.Context.AddString(Nearest()?.GetHoverText() ?? "No container is near."));
 Console.WriteLine($"Running as {mode} on {address}:{port}; Ctrl+C stops.");

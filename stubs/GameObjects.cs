@@ -2,7 +2,9 @@
  * Stand-in for the game's objects: items and inventories, characters and the player, containers
  * that keep their inventory in their world object, build pieces with their costs, the inventory
  * screen and grid, the prefab scene (ZNetScene), the network view that ties a game object to its
- * world object, and the game with its player prefab. Nothing is drawn.
+ * world object and runs its routed calls, and the game with its player prefab. A chest is opened,
+ * stacked into and emptied by its owner's side, which first hands it to an asking side. Nothing
+ * is drawn: the inventory screen prints what it shows whenever that changes.
  */
 using System;
 using System.Collections.Generic;
@@ -218,7 +220,14 @@ public class Container : MonoBehaviour
     {
         m_nview = GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_width, m_height) { m_onChanged = OnContainerChanged };
-        if (m_nview && m_nview.IsValid()) Load();
+        if (!m_nview || !m_nview.IsValid()) return;
+        Load();
+        m_nview.Register("RequestOpen", RPC_RequestOpen);
+        m_nview.Register("OpenRespons", RPC_OpenRespons);
+        m_nview.Register("RequestStack", RPC_RequestStack);
+        m_nview.Register("StackResponse", RPC_StackResponse);
+        m_nview.Register("RequestTakeAll", RPC_RequestTakeAll);
+        m_nview.Register("TakeAllRespons", RPC_TakeAllRespons);
     }
 
     private void Update()
@@ -241,25 +250,45 @@ public class Container : MonoBehaviour
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || !(character is Player player)) return false;
-        RPC_RequestOpen(0L, player.GetPlayerID());
+        m_nview.InvokeRPC("RequestOpen", player.GetPlayerID());
         return true;
     }
 
-    /// <summary>The owner opens the chest for the asking player when no one else has it open.</summary>
-    private void RPC_RequestOpen(long uid, long playerID)
+    /// <summary>
+    /// The owner answers an asking side when no one else has the chest open, and first hands the
+    /// chest to it when it is another side.
+    /// </summary>
+    private void Grant(long uid, string response)
     {
-        if (!m_nview.IsValid() || !m_nview.IsOwner() || m_inUse) return;
+        if (!m_nview.IsValid() || !m_nview.IsOwner() || m_inUse && uid != ZNet.GetUID()) return;
+        if (uid != ZNet.GetUID()) m_nview.GetZDO().SetOwner(uid);
+        m_nview.InvokeRPC(uid, response, 1L);
+    }
+
+    private void RPC_RequestOpen(long uid, long playerID) => Grant(uid, "OpenRespons");
+    private void RPC_RequestStack(long uid, long playerID) => Grant(uid, "StackResponse");
+    private void RPC_RequestTakeAll(long uid, long playerID) => Grant(uid, "TakeAllRespons");
+
+    private void RPC_OpenRespons(long uid, long granted)
+    {
         SetInUse(true);
         if (InventoryGui.instance) InventoryGui.instance.Show(this);
     }
 
     /// <summary>Moves the player's items into stacks of the same item that the chest holds.</summary>
-    public void StackAll() => RPC_RequestStack(0L, Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L);
+    public void StackAll() => m_nview.InvokeRPC("RequestStack", Player.m_localPlayer ? Player.m_localPlayer.GetPlayerID() : 0L);
 
-    private void RPC_RequestStack(long uid, long playerID)
+    /// <summary>Moves everything in the chest to the player.</summary>
+    public bool TakeAll(Humanoid character)
+    {
+        m_nview.InvokeRPC("RequestTakeAll", character is Player player ? player.GetPlayerID() : 0L);
+        return true;
+    }
+
+    private void RPC_StackResponse(long uid, long granted)
     {
         Player player = Player.m_localPlayer;
-        if (!player || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (!player) return;
         foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems().ToArray())
         {
             if (player.IsItemEquiped(item) || !m_inventory.GetAllItems().Any(held => held.m_dropPrefab == item.m_dropPrefab)) continue;
@@ -269,11 +298,10 @@ public class Container : MonoBehaviour
         }
     }
 
-    /// <summary>Moves everything in the chest to the player.</summary>
-    private void RPC_RequestTakeAll(long uid, long playerID)
+    private void RPC_TakeAllRespons(long uid, long granted)
     {
         Player player = Player.m_localPlayer;
-        if (!player || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (!player) return;
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
         {
             ItemDrop.ItemData moving = item.Clone();
@@ -331,6 +359,7 @@ public class InventoryGui : MonoBehaviour
     public InventoryGrid m_playerGrid;
     public Container m_currentContainer;
     private ItemDrop.ItemData m_dragItem;
+    private string m_shown = "";
 
     private void Awake()
     {
@@ -346,9 +375,22 @@ public class InventoryGui : MonoBehaviour
         if (!player) return;
         m_playerGrid.m_inventory = player.GetInventory();
         m_playerGrid.UpdateGui(player, m_dragItem);
-        if (!m_currentContainer) return;
-        m_containerGrid.m_inventory = m_currentContainer.GetInventory();
-        m_containerGrid.UpdateGui(player, m_dragItem);
+        string screen = "[Inventory] Player: " + Describe(m_playerGrid);
+        if (m_currentContainer)
+        {
+            m_containerGrid.m_inventory = m_currentContainer.GetInventory();
+            m_containerGrid.UpdateGui(player, m_dragItem);
+            screen += "\n[Inventory] " + m_currentContainer.name.Replace("(Clone)", "") + ": " + Describe(m_containerGrid);
+        }
+        if (screen != m_shown) Console.WriteLine(m_shown = screen);
+    }
+
+    /// <summary>The grid's items, then the labels drawn over its slots.</summary>
+    private static string Describe(InventoryGrid grid)
+    {
+        string items = string.Join(", ", grid.m_inventory.GetAllItems().Select(item => item.m_dropPrefab.name + " x" + item.m_stack));
+        string labels = string.Join(", ", grid.m_slotLabels.Select(label => $"slot {label.Key}: {label.Value}"));
+        return (items.Length == 0 ? "(empty)" : items) + (labels.Length == 0 ? "" : " | labels: " + labels);
     }
 
     public bool IsContainerOpen() => m_currentContainer;
@@ -443,9 +485,11 @@ public class ZNetView : MonoBehaviour
 {
     public static ZDO m_initZDO;
     private ZDO m_zdo;
+    private Dictionary<string, Action<long, long>> m_functions;
 
     private void Awake()
     {
+        m_functions = new Dictionary<string, Action<long, long>>();
         string prefab = gameObject.name.Replace("(Clone)", "");
         m_zdo = m_initZDO ?? ZDOMan.instance?.CreateNewZDO(transform.position, prefab.GetStableHashCode());
         if (m_zdo != null && ZNetScene.instance) ZNetScene.instance.AddInstance(m_zdo, this);
@@ -455,6 +499,22 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.GetUID()); }
+
+    /// <summary>A call of this object by name, run with the calling side's uid and one argument.</summary>
+    public void Register(string name, Action<long, long> handler) => m_functions[name] = handler;
+
+    /// <summary>Runs the call on the object's owner.</summary>
+    public void InvokeRPC(string name, long argument) => InvokeRPC(IsValid() ? m_zdo.GetOwner() : 0L, name, argument);
+
+    public void InvokeRPC(long target, string name, long argument)
+    {
+        if (IsValid()) ZRoutedRpc.instance.InvokeRoutedRPC(target, m_zdo.m_uid, name, argument);
+    }
+
+    internal void HandleRoutedRPC(long sender, string name, long argument)
+    {
+        if (m_functions.TryGetValue(name, out Action<long, long> handler)) handler(sender, argument);
+    }
 }
 
 public class Game : MonoBehaviour
@@ -464,12 +524,12 @@ public class Game : MonoBehaviour
 
     private void Awake() => instance = this;
 
-    /// <summary>Creates this side's player, with a new player id and the given name.</summary>
+    /// <summary>Creates this side's player with the given name and the player id its profile keeps.</summary>
     public Player SpawnPlayer(Vector3 position, string playerName)
     {
         Player player = Instantiate(m_playerPrefab, position, Quaternion.identity).GetComponent<Player>();
         ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
-        zdo.Set(ZDOVars.s_playerID, BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue);
+        zdo.Set(ZDOVars.s_playerID, World.SavedId("player_" + playerName));
         zdo.Set("playerName", playerName);
         Player.m_localPlayer = player;
         return player;

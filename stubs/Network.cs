@@ -4,7 +4,10 @@
  * connection (ZNetPeer) with its rpc channel (ZRpc), and the routed rpc registry that is told of
  * every peer (ZRoutedRpc). Frames travel over TCP as [int length][byte kind][body]; socket threads
  * only queue them, and ZNet's Update handles them on the main thread. The owner of a world object
- * sends it to the other side whenever its data or owner changes.
+ * sends it to the other side whenever its data or owner changes, and so does a side that has just
+ * handed an object to the other. A routed call of an object's view runs on the side that the
+ * caller names, most often the object's owner; the caller's pending object changes go first.
+ * The host keeps its world uid in the folder it runs in.
  */
 using System;
 using System.Collections.Concurrent;
@@ -67,14 +70,50 @@ public sealed class ZRoutedRpc
 
     public ZRoutedRpc() { instance = this; }
 
-    public void AddPeer(ZNetPeer peer) => _peers.Add(peer);
+    public void AddPeer(ZNetPeer peer)
+    {
+        _peers.Add(peer);
+        peer.m_rpc.Register<ZPackage>("RoutedRPC", (_, call) => Run(peer.m_uid, call.ReadZDOID(), call.ReadString(), call.ReadLong()));
+    }
+
     public void RemovePeer(ZNetPeer peer) => _peers.Remove(peer);
+
+    /// <summary>Runs the call of the object's view on the target side: here at once, or on a connected peer.</summary>
+    internal void InvokeRoutedRPC(long target, ZDOID id, string name, long argument)
+    {
+        if (target == ZNet.GetUID()) { Run(target, id, name, argument); return; }
+        ZNetPeer peer = _peers.FirstOrDefault(candidate => candidate.m_uid == target);
+        if (peer == null) return;
+        ZNet.instance.SendChanges();
+        var call = new ZPackage();
+        call.Write(id);
+        call.Write(name);
+        call.Write(argument);
+        peer.m_rpc.Invoke("RoutedRPC", call);
+    }
+
+    private static void Run(long sender, ZDOID id, string name, long argument)
+    {
+        ZNetView view = ZNetScene.instance ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO(id)) : null;
+        if (view) view.HandleRoutedRPC(sender, name, argument);
+    }
 }
 
 public sealed class World
 {
     public World(long uid) { m_uid = uid; }
     public long m_uid;
+
+    /// <summary>The id saved under the name in "saves" of the folder this side runs in, made on its first use.</summary>
+    internal static long SavedId(string name)
+    {
+        string path = Path.Combine(Environment.CurrentDirectory, "saves", name + ".id");
+        if (File.Exists(path) && long.TryParse(File.ReadAllText(path), out long saved)) return saved;
+        long made = BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 0) & long.MaxValue;
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        File.WriteAllText(path, made.ToString());
+        return made;
+    }
 }
 
 public class ZNet : MonoBehaviour
@@ -105,11 +144,11 @@ public class ZNet : MonoBehaviour
         new ZRoutedRpc();
     }
 
-    /// <summary>Hosts a new world and takes clients on the given address and port.</summary>
+    /// <summary>Hosts the world saved in this folder (a new one the first time) and takes clients on the given address and port.</summary>
     public void StartHost(string address, int port)
     {
         _server = true;
-        _world = new World(BitConverter.ToInt64(Guid.NewGuid().ToByteArray(), 8) & long.MaxValue);
+        _world = new World(World.SavedId("world"));
         _listener = new TcpListener(IPAddress.Parse(address), port);
         _listener.Start();
         new Thread(() =>
@@ -203,9 +242,15 @@ public class ZNet : MonoBehaviour
             _sentCharacter = character;
             foreach (ZNetPeer peer in _peers) SendHello(peer);
         }
+        SendChanges();
+    }
+
+    /// <summary>Sends the changed objects that this side owns or has handed to a peer, then the removed ones.</summary>
+    internal void SendChanges()
+    {
         ZDOMan objects = ZDOMan.instance;
-        foreach (ZDO zdo in objects.Dirty.Where(zdo => zdo.IsOwner()).ToArray())
-            foreach (ZNetPeer peer in _peers.Where(peer => peer.m_ready)) SendObject(peer, zdo);
+        foreach (ZDO zdo in objects.Dirty.ToArray())
+            foreach (ZNetPeer peer in _peers.Where(peer => peer.m_ready && (zdo.IsOwner() || zdo.GetOwner() == peer.m_uid))) SendObject(peer, zdo);
         objects.Dirty.Clear();
         foreach (ZDOID id in objects.Destroyed)
         {

@@ -38,6 +38,35 @@ namespace Homestead.Tests
             Assert.Equal("hut", HomesteadYaml.Deserialize<ZoneBlueprintFile>(File.ReadAllText(file)).Name);
         }
     
+        // A client's purchase one stone short is refused by the host, which then owns the chest; the
+        // buyer opens it again, which hands it back, pays the rest and confirms on the second try.
+        [Fact]
+        public void RefusedPurchaseIsConfirmedOnTheSecondTry()
+        {
+            using var world = new TestWorld();
+            TestWorld.SaveBlueprint("hut", "wood_wall");
+            Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
+            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
+            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:3 Stone:2"));
+            world.StartClient();
+            Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
+            world.Client("place piece_chest_blueprint_store_purchase 2 0");
+            Assert.True(TestWorld.RunUntil(() => Purchase()?.GetString("hs_store_listing").Length > 0));
+            world.Client("give Wood 3"); world.Client("give Stone 1"); world.Client("stackall");
+            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_paid").Length > 0), world.ClientLog);
+            world.Client("use confirm");
+            Assert.True(TestWorld.RunUntil(() => world.ClientSaid("The price is not paid in full.")), world.ClientLog);
+            Assert.Equal(ZNet.GetUID(), Purchase().GetOwner());
+
+            world.Client("use");
+            Assert.True(TestWorld.RunUntil(() => Purchase().GetOwner() != ZNet.GetUID() && Purchase().GetInt(ZDOVars.s_inUse) == 1), world.ClientLog);
+            world.Client("give Stone 1"); world.Client("stackall"); world.Client("close");
+            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_paid").Contains("Stone: 2") && Purchase().GetInt(ZDOVars.s_inUse) == 0), world.ClientLog);
+            world.Client("use confirm");
+            Assert.True(TestWorld.RunUntil(() => world.ClientSaid("The blueprint is bought.")), world.ClientLog);
+            Assert.Equal(2, world.Count(payout.GetInventory(), "Stone"));
+        }
+
         // A paid receipt waiting on the host is fetched by its buyer's client when it connects,
         // saved and acknowledged; receipts of another world or another player stay unseen.
         [Fact]

@@ -32,6 +32,7 @@ namespace Homestead.Tests
         internal TestWorld(bool asClient = false, bool craftFrom = false)
         {
             Directory.CreateDirectory(Folder);
+            Environment.CurrentDirectory = Folder;
             Paths.ConfigPath = Path.Combine(Folder, "BepInEx", "config");
             var manager = new GameObject("BepInEx_Manager");
             if (craftFrom) Chainloader.PluginInfos[CraftFromCompat.PluginGuid] = new PluginInfo { Instance = manager.AddComponent<CraftFrom.CraftFromPlugin>() };
