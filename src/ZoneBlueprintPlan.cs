@@ -252,12 +252,18 @@ namespace Homestead
             if (!ObjectDB.instance || !_view.IsOwner()) return false;
             var stacks = items.Select(item => (Prefab: ObjectDB.instance.GetItemPrefab(item.Key), item.Value)).ToList();
             if (stacks.Any(stack => !stack.Prefab)) return false;
+            Inventory inventory = _container.GetInventory();
+            var before = new ZPackage();
+            inventory.Save(before);
+            bool fits = true;
             foreach (var stack in stacks)
             {
                 ItemDrop.ItemData data = stack.Prefab.GetComponent<ItemDrop>().m_itemData.Clone();
                 data.m_stack = stack.Value;
-                _container.GetInventory().AddItem(data);
+                fits &= inventory.AddItem(data);
             }
+            // What did not all fit comes out again, and the refusal has CraftFrom roll the deposit back.
+            if (!fits) { inventory.Load(new ZPackage(before.GetArray())); return false; }
             Touch();
             return true;
         }

@@ -117,7 +117,7 @@ namespace Homestead
             _view = GetComponent<ZNetView>();
             _container = GetComponent<Container>();
             Player player = Player.m_localPlayer;
-            if (!TryGetZdo(out ZDO zdo) || !zdo.IsOwner() || !player || ZoneBlueprintChestLifecycle.GetOwnerPlatformId(zdo).Length != 0) return;
+            if (!TryGetZdo(out ZDO zdo) || !_view.IsOwner() || !player || ZoneBlueprintChestLifecycle.GetOwnerPlatformId(zdo).Length != 0) return;
             zdo.Set(ZoneBlueprintChestLifecycle.OwnerPlatformKey, ZoneBlueprintStoreAccess.ResolveRequesterPlatformId(player, 0L, player.GetPlayerID()));
             if (IsPurchaseChest()) { zdo.Set("hs_store_mode", "buy"); zdo.Set("hs_store_buyer", player.GetPlayerID()); }
         }
@@ -125,7 +125,7 @@ namespace Homestead
         private void Update()
         {
             if (!TryGetZdo(out ZDO zdo)) return;
-            if (IsPurchaseChest() && zdo.IsOwner() && zdo.GetString("hs_store_listing").Length == 0) AdoptNearestListing(zdo);
+            if (IsPurchaseChest() && _view.IsOwner() && zdo.GetString("hs_store_listing").Length == 0) AdoptNearestListing(zdo);
             string file = zdo.GetString("hs_store_blueprint_file");
             if (file != _previewFile) ShowPreview(file);
         }
@@ -166,10 +166,10 @@ namespace Homestead
             return yaml.Length == 0 ? new Dictionary<string, int>() : HomesteadYaml.Deserialize<Dictionary<string, int>>(yaml) ?? new Dictionary<string, int>();
         }
 
-        /// <summary>The price less what the buyer has paid.</summary>
+        /// <summary>The price less what the buyer has paid; nothing once the purchase is confirmed.</summary>
         private List<ZoneBlueprintRequirement> Missing()
         {
-            if (!TryGetZdo(out ZDO zdo)) return new List<ZoneBlueprintRequirement>();
+            if (!TryGetZdo(out ZDO zdo) || zdo.GetBool("hs_store_confirmed")) return new List<ZoneBlueprintRequirement>();
             Dictionary<string, int> paid = ReadAmounts(zdo, "hs_store_paid");
             return ReadAmounts(zdo, "hs_store_price_payload").Select(price => new ZoneBlueprintRequirement { PrefabName = price.Key,
                 Amount = price.Value - (paid.TryGetValue(price.Key, out int amount) ? amount : 0) }).Where(r => r.Amount > 0).ToList();
@@ -179,7 +179,7 @@ namespace Homestead
         internal bool TrySetOffer(string blueprint, Dictionary<string, int> price, out string message)
         {
             message = "";
-            if (!TryGetZdo(out ZDO zdo) || !zdo.IsOwner()) { message = "Only the chest's owner can price it."; return false; }
+            if (!TryGetZdo(out ZDO zdo) || !_view.IsOwner()) { message = "Only the chest's owner can price it."; return false; }
             if (price.Count == 0 || !ZoneBlueprintCommands.TryLoad(blueprint, out ZoneBlueprintFile file, out _)) { message = "No blueprint named " + blueprint + " or no price."; return false; }
             string listing = zdo.GetString("hs_store_listing");
             if (listing.Length == 0) listing = Guid.NewGuid().ToString("N");
@@ -209,7 +209,7 @@ namespace Homestead
         /// <summary>What an unconfirmed purchase holds goes back to its buyer, or drops at the chest.</summary>
         internal void RefundPurchaseDepositsBeforeDestroy(string source)
         {
-            if (!IsPurchaseChest() || !TryGetZdo(out ZDO zdo) || !zdo.IsOwner() || zdo.GetBool("hs_store_confirmed")) return;
+            if (!IsPurchaseChest() || !TryGetZdo(out ZDO zdo) || !_view.IsOwner() || zdo.GetBool("hs_store_confirmed")) return;
             Dictionary<string, int> paid = ReadAmounts(zdo, "hs_store_paid");
             zdo.Set("hs_store_paid", "");
             Player buyer = Player.m_localPlayer && Player.m_localPlayer.GetPlayerID() == zdo.GetLong("hs_store_buyer") ? Player.m_localPlayer : null;
@@ -227,7 +227,7 @@ namespace Homestead
 
         internal void CleanupOwnedDraftFile(string source)
         {
-            if (IsPriceChest() && TryGetZdo(out ZDO zdo) && zdo.IsOwner()) ZoneBlueprintStoreDraftRepository.DeleteDraft(zdo.GetString("hs_store_listing"));
+            if (IsPriceChest() && TryGetZdo(out ZDO zdo) && _view.IsOwner()) ZoneBlueprintStoreDraftRepository.DeleteDraft(zdo.GetString("hs_store_listing"));
         }
 
         /// <summary>On a client the host confirms through the hand-off; the host confirms at once.</summary>
@@ -255,7 +255,7 @@ namespace Homestead
         /// <summary>Adds the materials to what is paid for the purchase.</summary>
         private bool Pay(KeyValuePair<string, int>[] items)
         {
-            if (!TryGetZdo(out ZDO zdo) || !zdo.IsOwner() || zdo.GetBool("hs_store_confirmed")) return false;
+            if (!TryGetZdo(out ZDO zdo) || !_view.IsOwner() || zdo.GetBool("hs_store_confirmed")) return false;
             Dictionary<string, int> paid = ReadAmounts(zdo, "hs_store_paid");
             foreach (var item in items) paid[item.Key] = (paid.TryGetValue(item.Key, out int held) ? held : 0) + item.Value;
             zdo.Set("hs_store_paid", HomesteadYaml.Serialize(paid));
@@ -268,7 +268,7 @@ namespace Homestead
         /// </summary>
         internal void TryAcceptAllPurchaseMaterialsFromPlayer(Player player)
         {
-            if (!player || !TryGetZdo(out ZDO zdo) || zdo.GetLong("hs_store_buyer") != player.GetPlayerID()) return;
+            if (!player || !TryGetZdo(out ZDO zdo) || !_view.IsOwner() || zdo.GetLong("hs_store_buyer") != player.GetPlayerID()) return;
             var payment = new List<KeyValuePair<string, int>>();
             foreach (ZoneBlueprintRequirement requirement in Missing())
             {
@@ -340,7 +340,9 @@ namespace Homestead
                 BlueprintFile = price?.GetString("hs_store_blueprint_file") ?? "", ListingId = listing, OfferId = expectedOffer,
                 Name = price?.GetString("hs_store_blueprint_name") ?? "" };
             var result = ZoneBlueprintStoreDtos.Status("confirm", true, HomesteadLocalization.Text("hs_store_purchase_confirmed"));
-            // A hand-off from a client must be able to answer before anything changes.
+            // Only a buyer who can receive the bought blueprint is confirmed, and a hand-off from a
+            // client must be able to answer, before anything changes.
+            if (key.Length == 0 && !ZoneBlueprintPurchaseDelivery.CanRecover(peerUid)) key = "hs_blueprint_confirmation_incomplete";
             if (key.Length == 0 && peerUid != 0L && !ZoneBlueprintPurchaseHandoff.CanDeliverOutcome(result)) key = "hs_blueprint_confirmation_incomplete";
             ZoneBlueprintStoreCatalog catalog = key.Length == 0 ? ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit() : null;
             catalog?.PendingDeliveries.Add(receipt);

@@ -56,6 +56,22 @@ namespace Homestead.Tests
             Assert.False(CraftFromCompat.IsBusy(chest));
         }
 
+        // A full plan chest refuses the deposit: the add-on rolls it back and the player keeps it.
+        [Fact]
+        public void FullChestRefusesTheDeposit()
+        {
+            using var world = new TestWorld(craftFrom: true);
+            Container chest = world.PlacePlan("hut", "wood_wall");
+            ItemDrop.ItemData resin = ObjectDB.instance.GetItemPrefab("Resin").GetComponent<ItemDrop>().m_itemData.Clone();
+            resin.m_stack = 500;
+            chest.GetInventory().AddItem(resin);
+            world.Give("Wood", 5);
+            Assert.True(chest.Interact(world.Player, false, false));
+            Assert.True(TestWorld.RunUntil(() => !CraftFromCompat.IsBusy(chest), 5f));
+            Assert.Equal(5, world.Count(world.Player.GetInventory(), "Wood"));
+            Assert.Equal(0, world.Count(chest.GetInventory(), "Wood"));
+        }
+
         // A chest another player has open is not trusted: with pull-on-open off the press is
         // swallowed instead of opening it.
         [Fact]

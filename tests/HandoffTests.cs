@@ -101,6 +101,29 @@ namespace Homestead.Tests
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("A paid blueprint purchase was recovered.")));
         }
     
+        // While its hand-off is under way on a client, a purchase chest takes no payment.
+        [Fact]
+        public void FrozenPurchaseChestTakesNoPayment()
+        {
+            using var world = new TestWorld(asClient: true);
+            TestWorld.SaveBlueprint("hut", "wood_wall");
+            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
+            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:2"));
+            Container purchase = TestWorld.Place("piece_chest_blueprint_store_purchase", new Vector3(2, 0, 0));
+            Assert.True(TestWorld.RunUntil(() => Confirm(world, purchase)));
+            world.Give("Wood", 2);
+            purchase.StackAll();
+            Assert.Equal(2, world.Count(world.Player.GetInventory(), "Wood"));
+            Assert.Equal("", purchase.GetComponent<ZNetView>().GetZDO().GetString("hs_store_paid"));
+        }
+
+        private static bool Confirm(TestWorld world, Container chest)
+        {
+            Input.Press(KeyCode.G);
+            try { return chest.Interact(world.Player, false, false); }
+            finally { Input.Release(KeyCode.G); }
+        }
+
         // On a client, an answer to its hand-off whose hash does not match is ignored and the chest
         // stays frozen and owned; the host's own answer then unfreezes it, gives it to the host
         // and is shown.

@@ -55,7 +55,7 @@ namespace Homestead.Tests
         }
 
         // Stack All takes exactly the price and holds it apart; confirm moves it to the payout
-        // chest and saves a paid receipt for the buyer.
+        // chest and saves a paid receipt for the buyer. The confirmed chest then takes nothing.
         [Fact]
         public void ConfirmPaysTheSellerAndSavesAReceipt()
         {
@@ -76,6 +76,9 @@ namespace Homestead.Tests
             Assert.Equal(world.Player.GetPlayerID(), receipt.Buyer);
             Assert.Equal("hut", receipt.Name);
             Assert.Contains("The blueprint is bought.", world.Player.m_messages);
+            purchase.Interact(world.Player, false, false);
+            purchase.StackAll();
+            Assert.Equal(7, world.Count(world.Player.GetInventory(), "Wood"));
         }
 
         // One stone short: the confirm is refused and nothing moves.
