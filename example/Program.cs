@@ -3,7 +3,7 @@
 // frames until stopped. Lines typed on its input go to the game's console (e.g. "hs_plan hut").
 // The player's hands are console commands too: "give <item> <amount>", "place <prefab> <x> <z>",
 // "move <x> <z>", and on the nearest container "use", "use confirm" (with the confirm hotkey held),
-// "stackall", "hover" and "remove" (as the hammer removes a piece); "takeall" empties the open chest
+// "stackall" (with a chest open, its Stack All button), "hover" and "remove" (as the hammer removes a piece); "takeall" empties the open chest
 // into the player and "close" closes it. The inventory screen prints what it shows as that changes.
 // With "craftfrom" after them, the stand-in CraftFrom add-on is installed, registered as BepInEx
 // registers a plug-in loaded before this one.
@@ -14,6 +14,7 @@ using System.Linq;
 using System.Threading;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using Homestead;
 using UnityEngine;
 
@@ -24,7 +25,7 @@ int port = args.Length > 2 ? int.Parse(args[2]) : 2456;
 var manager = new GameObject("BepInEx_Manager");
 if (args.Contains("craftfrom"))
     Chainloader.PluginInfos["zenritor.CraftFrom"] = new PluginInfo { Instance = manager.AddComponent<CraftFrom.CraftFromPlugin>() };
-manager.AddComponent<HomesteadPlugin>();
+HomesteadPlugin homestead = manager.AddComponent<HomesteadPlugin>();
 GameScene.Load();
 if (mode == "host") ZNet.instance.StartHost(address, port);
 else ZNet.instance.StartClient(address, port);
@@ -48,11 +49,19 @@ new Terminal.ConsoleCommand("move", "move <x> <z>", a =>
 });
 new Terminal.ConsoleCommand("use", "use [confirm]", a =>
 {
-    if (a.Args.Length > 1) Input.Press(KeyCode.G);
+    // The confirm hotkey as the plug-in's setting has it.
+    KeyboardShortcut hotkey = homestead.Config.Bind("Chests", "ConfirmHotkey", new KeyboardShortcut(KeyCode.G), "").Value;
+    KeyCode[] keys = a.Args.Length > 1 ? hotkey.Modifiers.Append(hotkey.MainKey).ToArray() : Array.Empty<KeyCode>();
+    foreach (KeyCode key in keys) Input.Press(key);
     Nearest()?.Interact(player, false, false);
-    Input.Release(KeyCode.G);
+    foreach (KeyCode key in keys) Input.Release(key);
 });
-new Terminal.ConsoleCommand("stackall", "stackall", a => Nearest()?.StackAll());
+// With a chest open, the inventory screen's Stack All button.
+new Terminal.ConsoleCommand("stackall", "stackall", a =>
+{
+    if (InventoryGui.instance.m_currentContainer) InventoryGui.instance.OnStackAll();
+    else Nearest()?.StackAll();
+});
 new Terminal.ConsoleCommand("takeall", "takeall", a => { if (InventoryGui.instance.m_currentContainer) InventoryGui.instance.m_currentContainer.TakeAll(player); });
 new Terminal.ConsoleCommand("remove", "remove", a => Nearest()?.GetComponent<WearNTear>().Destroy());
 new Terminal.ConsoleCommand("close", "close", a => InventoryGui.instance.Hide());

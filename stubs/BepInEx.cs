@@ -18,10 +18,9 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class BepInPlugin : Attribute
     {
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -71,12 +70,6 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDescription
-    {
-        public ConfigDescription(string description) { Description = description; }
-        public string Description { get; }
-    }
-
     public abstract class ConfigEntryBase
     {
         public string Section { get; protected set; }

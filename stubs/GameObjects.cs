@@ -94,8 +94,6 @@ public class Inventory
         return true;
     }
 
-    public void RemoveAll() { m_inventory.Clear(); Changed(); }
-
     private static bool SameItem(ItemDrop.ItemData a, ItemDrop.ItemData b) =>
         a.m_dropPrefab == b.m_dropPrefab && a.m_shared.m_name == b.m_shared.m_name;
 
@@ -260,7 +258,7 @@ public class Container : MonoBehaviour
     /// </summary>
     private void Grant(long uid, string response)
     {
-        if (!m_nview.IsValid() || !m_nview.IsOwner() || m_inUse && uid != ZNet.GetUID()) return;
+        if (!m_nview.IsValid() || !m_nview.GetZDO().IsOwner() || m_inUse && uid != ZNet.GetUID()) return;
         if (uid != ZNet.GetUID()) m_nview.GetZDO().SetOwner(uid);
         m_nview.InvokeRPC(uid, response, 1L);
     }
@@ -393,8 +391,6 @@ public class InventoryGui : MonoBehaviour
         return (items.Length == 0 ? "(empty)" : items) + (labels.Length == 0 ? "" : " | labels: " + labels);
     }
 
-    public bool IsContainerOpen() => m_currentContainer;
-
     public void Show(Container container)
     {
         m_currentContainer = container;
@@ -410,7 +406,8 @@ public class InventoryGui : MonoBehaviour
 
     public void SetupDragItem(ItemDrop.ItemData item, Inventory inventory, int amount) => m_dragItem = item;
 
-    private void OnStackAll()
+    /// <summary>The Stack All button.</summary>
+    public void OnStackAll()
     {
         SetupDragItem(null, null, 1);
         if (m_currentContainer) m_currentContainer.StackAll();
@@ -498,7 +495,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && ZDOMan.instance?.GetZDO(m_zdo.m_uid) == m_zdo;
     public ZDO GetZDO() => m_zdo;
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (IsValid()) m_zdo.SetOwner(ZNet.GetUID()); }
 
     /// <summary>A call of this object by name, run with the calling side's uid and one argument.</summary>
     public void Register(string name, Action<long, long> handler) => m_functions[name] = handler;

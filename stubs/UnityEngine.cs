@@ -30,7 +30,6 @@ namespace UnityEngine
         {
             if (!obj) return;
             if (obj is GameObject go) go.DestroyTree();
-            else if (obj is Component component) component.gameObject?.RemoveComponent(component);
             else obj.m_destroyed = true;
         }
 
@@ -141,13 +140,6 @@ namespace UnityEngine
             return found.ToArray();
         }
 
-        internal void RemoveComponent(Component component)
-        {
-            if (!_components.Remove(component)) return;
-            if (component.m_awoken) Message(component, "OnDestroy");
-            component.m_destroyed = true;
-        }
-
         internal void DestroyTree()
         {
             foreach (Transform child in transform.Cast<Transform>().ToArray()) child.gameObject.DestroyTree();
@@ -192,7 +184,6 @@ namespace UnityEngine
         public Vector3 localPosition { get; set; }
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
-        public int childCount => _children.Count;
         public Transform GetChild(int index) => _children[index];
         public IEnumerator GetEnumerator() => _children.ToList().GetEnumerator();
 
@@ -262,7 +253,7 @@ namespace UnityEngine
         internal void CopyTo(Dictionary<int, Vector4> target) { target.Clear(); foreach (var pair in _vectors) target[pair.Key] = pair.Value; }
     }
 
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
+    public enum MeshTopology { Triangles = 0 }
 
     public sealed class Mesh : Object
     {
@@ -281,11 +272,9 @@ namespace UnityEngine
             _subMeshes[subMesh] = triangles;
         }
 
-        public int[] GetTriangles(int subMesh) => _subMeshes[subMesh];
         public uint GetIndexCount(int subMesh) => (uint)_subMeshes[subMesh].Length;
         public MeshTopology GetTopology(int subMesh) => MeshTopology.Triangles;
         public void SetUVs(int channel, List<Vector2> uvs) => _uvs[channel] = new List<Vector2>(uvs);
-        public List<Vector2> GetUVs(int channel) => _uvs.TryGetValue(channel, out var uvs) ? uvs : new List<Vector2>();
 
         /// <summary>
         /// The vertices a submesh's indices span, from the lowest to the highest index.
@@ -364,7 +353,6 @@ namespace UnityEngine
         public float GetFloat(string property) => _floats.TryGetValue(property, out float value) ? value : 0f;
         public void SetFloat(string property, float value) => _floats[property] = value;
         public void SetVector(int id, Vector4 value) => _vectors[id] = value;
-        public Vector4 GetVector(int id) => _vectors.TryGetValue(id, out Vector4 value) ? value : default;
     }
 
     public sealed class AssetBundle : Object
@@ -396,15 +384,8 @@ namespace UnityEngine
     public static class Time
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
-        private static float _offset;
-        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds + _offset;
+        public static float realtimeSinceStartup => (float)Clock.Elapsed.TotalSeconds;
         public static float unscaledTime => realtimeSinceStartup;
-        public static float time => realtimeSinceStartup;
-
-        /// <summary>
-        /// Moves both clocks forward, as a long pause of the game would.
-        /// </summary>
-        public static void Advance(float seconds) => _offset += seconds;
     }
 
     public enum KeyCode { None = 0, Return = 13, Escape = 27, E = 101, G = 103, LeftShift = 304, LeftControl = 306 }
@@ -441,9 +422,9 @@ namespace UnityEngine
 namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode { Off = 0, On = 1 }
-    public enum GraphicsDeviceType { Null = 4, Vulkan = 21 }
+    public enum GraphicsDeviceType { Null = 4 }
 
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum RenderQueue { GeometryLast = 2500 }
 
     public struct SubMeshDescriptor
     {

@@ -203,7 +203,6 @@ public sealed class ZDO
 
     public long GetOwner() => _owner;
     public bool IsOwner() => _owner == ZNet.GetUID();
-    public bool HasOwner() => _owner != 0;
 
     /// <summary>A new owner raises the owner revision by one.</summary>
     public void SetOwner(long uid)
@@ -244,29 +243,20 @@ public sealed class ZDO
         IncreaseDataRevision();
     }
 
-    public float GetFloat(int hash, float def = 0f) => Get(hash, def);
     public int GetInt(int hash, int def = 0) => Get(hash, def);
-    public int GetInt(string key, int def = 0) => Get(key.GetStableHashCode(), def);
     public long GetLong(int hash, long def = 0) => Get(hash, def);
     public long GetLong(string key, long def = 0) => Get(key.GetStableHashCode(), def);
     public bool GetBool(int hash, bool def = false) => Get(hash, def ? 1 : 0) != 0;
     public bool GetBool(string key, bool def = false) => GetBool(key.GetStableHashCode(), def);
-    public string GetString(int hash, string def = "") => Get(hash, def);
     public string GetString(string key, string def = "") => Get(key.GetStableHashCode(), def);
     public byte[] GetByteArray(int hash, byte[] def = null) => Get(hash, def);
-    public byte[] GetByteArray(string key, byte[] def = null) => Get(key.GetStableHashCode(), def);
 
-    public void Set(int hash, float value) => SetValue(hash, value);
     public void Set(int hash, int value) => SetValue(hash, value);
-    public void Set(string key, int value) => SetValue(key.GetStableHashCode(), value);
     public void Set(int hash, long value) => SetValue(hash, value);
     public void Set(string key, long value) => SetValue(key.GetStableHashCode(), value);
-    public void Set(int hash, bool value) => SetValue(hash, value ? 1 : 0);
     public void Set(string key, bool value) => SetValue(key.GetStableHashCode(), value ? 1 : 0);
-    public void Set(int hash, string value) => SetValue(hash, value);
     public void Set(string key, string value) => SetValue(key.GetStableHashCode(), value);
     public void Set(int hash, byte[] value) => SetValue(hash, value);
-    public void Set(string key, byte[] value) => SetValue(key.GetStableHashCode(), value);
 
     /// <summary>Prefab, position and every keyed value, each kind sorted by key.</summary>
     public void Serialize(ZPackage package)

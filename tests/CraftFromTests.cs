@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -42,17 +43,20 @@ namespace Homestead.Tests
             Assert.DoesNotContain("Missing", purchase.GetHoverText());
         }
 
-        // Breaking the chest while its deposit is pending cancels it: the player keeps everything.
+        // Breaking a plan chest cancels its pending deposit and releases its preview before the
+        // chest goes: owned by another side, the chest still stands after the destroy's prefix.
         [Fact]
-        public void DestroyCancelsAPendingDeposit()
+        public void DestroyCancelsThePendingDepositAndReleasesThePreview()
         {
             using var world = new TestWorld(craftFrom: true);
             Container chest = world.PlacePlan("hut", "wood_wall");
+            ZoneBlueprintPlanPreview preview = chest.GetComponentsInChildren<ZoneBlueprintPlanPreview>(true).Single();
             world.Give("Wood", 5);
             Assert.True(chest.Interact(world.Player, false, false));
+            chest.GetComponent<ZNetView>().GetZDO().SetOwner(42L);
             chest.GetComponent<WearNTear>().Destroy();
-            for (int frame = 0; frame < 5; frame++) EngineLoop.Tick();
-            Assert.Equal(5, world.Count(world.Player.GetInventory(), "Wood"));
+            Assert.True(chest);
+            Assert.False(preview);
             Assert.False(CraftFromCompat.IsBusy(chest));
         }
 

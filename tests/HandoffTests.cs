@@ -8,6 +8,14 @@ namespace Homestead.Tests
 {
     public class HandoffTests
     {
+        /// <summary>Prices "hut" through a price chest beside the player.</summary>
+        private static void Price(TestWorld world, string price)
+        {
+            TestWorld.SaveBlueprint("hut", "wood_wall");
+            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
+            Assert.True(Terminal.instance.TryRunCommand("hs_price hut " + price));
+        }
+
         private static ZDO Purchase() => ZDOMan.instance.Objects.FirstOrDefault(o => o.GetPrefab() == ZoneBlueprintStoreChestPrefab.PurchasePrefabHash);
 
         // The host prices "hut"; the client's purchase chest is paid and confirmed on the client,
@@ -17,10 +25,8 @@ namespace Homestead.Tests
         public void ClientPurchaseIsConfirmedByTheHostAndDelivered()
         {
             using var world = new TestWorld();
-            TestWorld.SaveBlueprint("hut", "wood_wall");
             Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
-            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
-            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:3 Stone:2"));
+            Price(world, "Wood:3 Stone:2");
             world.StartClient();
             Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
             world.Client("place piece_chest_blueprint_store_purchase 2 0");
@@ -44,10 +50,8 @@ namespace Homestead.Tests
         public void RefusedPurchaseIsConfirmedOnTheSecondTry()
         {
             using var world = new TestWorld();
-            TestWorld.SaveBlueprint("hut", "wood_wall");
             Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
-            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
-            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:3 Stone:2"));
+            Price(world, "Wood:3 Stone:2");
             world.StartClient();
             Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
             world.Client("place piece_chest_blueprint_store_purchase 2 0");
@@ -101,27 +105,63 @@ namespace Homestead.Tests
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("A paid blueprint purchase was recovered.")));
         }
     
-        // While its hand-off is under way on a client, a purchase chest takes no payment.
+        // While its hand-off is under way on a client, a purchase chest takes no payment, cannot be
+        // opened and its view does not count as owned.
         [Fact]
-        public void FrozenPurchaseChestTakesNoPayment()
+        public void FrozenPurchaseChestTakesNoPaymentAndStaysShut()
         {
             using var world = new TestWorld(asClient: true);
-            TestWorld.SaveBlueprint("hut", "wood_wall");
-            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
-            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:2"));
+            Price(world, "Wood:2");
             Container purchase = TestWorld.Place("piece_chest_blueprint_store_purchase", new Vector3(2, 0, 0));
-            Assert.True(TestWorld.RunUntil(() => Confirm(world, purchase)));
+            Assert.True(TestWorld.RunUntil(() => StoreChestTests.Confirm(world, purchase)));
             world.Give("Wood", 2);
             purchase.StackAll();
             Assert.Equal(2, world.Count(world.Player.GetInventory(), "Wood"));
-            Assert.Equal("", purchase.GetComponent<ZNetView>().GetZDO().GetString("hs_store_paid"));
+            ZNetView view = purchase.GetComponent<ZNetView>();
+            Assert.Equal("", view.GetZDO().GetString("hs_store_paid"));
+            view.InvokeRPC("RequestOpen", world.Player.GetPlayerID());
+            Assert.Null(InventoryGui.instance.m_currentContainer);
+            Assert.False(view.IsOwner());
         }
 
-        private static bool Confirm(TestWorld world, Container chest)
+        // The host refuses a hand-off whose snapshot changed a store field, and one whose owner
+        // revision is stale: the chest stays the client's, unchanged.
+        [Fact]
+        public void HostRefusesAChangedOrStaleHandOff()
         {
-            Input.Press(KeyCode.G);
-            try { return chest.Interact(world.Player, false, false); }
-            finally { Input.Release(KeyCode.G); }
+            using var world = new TestWorld();
+            Price(world, "Wood:3");
+            world.StartClient();
+            world.Client("place piece_chest_blueprint_store_purchase 2 0");
+            Assert.True(TestWorld.RunUntil(() => Purchase()?.GetString("hs_store_listing").Length > 0
+                && ZDOMan.instance.GetZDO(ZNet.instance.GetPeers().Single().m_characterID) != null));
+            ZNetPeer peer = ZNet.instance.GetPeers().Single();
+            ZDO chest = Purchase();
+            string offer = chest.GetString("hs_store_offer");
+            void Request(ushort revision, string snapshotOffer)
+            {
+                var copy = new ZDO { m_uid = new ZDOID(7L, 7u) };
+                var data = new ZPackage();
+                chest.Serialize(data);
+                copy.Deserialize(new ZPackage(data.GetArray()));
+                copy.Set("hs_store_offer", snapshotOffer);
+                var items = new ZPackage();
+                new Inventory("", 1, 1).Save(items);
+                copy.Set(ZDOVars.s_items, items.GetArray());
+                var snapshot = new ZPackage();
+                copy.Serialize(snapshot);
+                copy.Reset();
+                var request = new ZPackage();
+                request.Write(System.Guid.NewGuid().ToString("N")); request.Write(ZNet.instance.GetWorldUID()); request.Write(chest.m_uid);
+                request.Write(peer.m_characterID); request.Write(revision); request.Write(chest.DataRevision);
+                request.Write(chest.GetPosition()); request.Write(snapshot.GetArray());
+                typeof(ZoneBlueprintPurchaseHandoff).GetMethod("ReceiveRequest", BindingFlags.NonPublic | BindingFlags.Static)
+                    .Invoke(null, new object[] { peer, new ZPackage(request.GetArray()) });
+                Assert.Equal(peer.m_uid, chest.GetOwner());
+                Assert.Equal(offer, chest.GetString("hs_store_offer"));
+            }
+            Request(chest.OwnerRevision, "another offer");
+            Request((ushort)(chest.OwnerRevision + 1), offer);
         }
 
         // On a client, an answer to its hand-off whose hash does not match is ignored and the chest
@@ -132,19 +172,12 @@ namespace Homestead.Tests
         {
             using var world = new TestWorld(asClient: true);
             Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetServerPeer()?.IsReady() == true));
-            TestWorld.SaveBlueprint("hut", "wood_wall");
-            TestWorld.Place("piece_chest_barrel_blueprint_store_price", new Vector3(5, 0, 0)).Interact(world.Player, false, false);
-            Assert.True(Terminal.instance.TryRunCommand("hs_price hut Wood:1"));
+            Price(world, "Wood:1");
             Container purchase = TestWorld.Place("piece_chest_blueprint_store_purchase", new Vector3(2, 0, 0));
             ZDO zdo = purchase.GetComponent<ZNetView>().GetZDO();
             world.Give("Wood", 1);
             Assert.True(TestWorld.RunUntil(() => { purchase.StackAll(); return zdo.GetString("hs_store_paid").Length > 0; }));
-            Assert.True(TestWorld.RunUntil(() =>
-            {
-                Input.Press(KeyCode.G);
-                try { return purchase.Interact(world.Player, false, false); }
-                finally { Input.Release(KeyCode.G); }
-            }));
+            Assert.True(TestWorld.RunUntil(() => StoreChestTests.Confirm(world, purchase)));
 
             const BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
             object request = typeof(ZoneBlueprintPurchaseHandoff).GetField("_client", hidden).GetValue(null);

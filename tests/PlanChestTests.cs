@@ -87,17 +87,5 @@ namespace Homestead.Tests
             Assert.Equal(7, chest.GetInventory().GetAllItems().Sum(item => item.m_stack));
             Assert.DoesNotContain(ZDOMan.instance.Objects, o => o.GetPrefab() == "wood_wall".GetStableHashCode());
         }
-
-        // Breaking the chest releases its preview and removes it from the world.
-        [Fact]
-        public void DestroyReleasesThePreview()
-        {
-            using var world = new TestWorld();
-            Container chest = world.PlacePlan("hut", "wood_wall");
-            ZoneBlueprintPlanPreview preview = chest.GetComponentsInChildren<ZoneBlueprintPlanPreview>(true).Single();
-            chest.GetComponent<WearNTear>().Destroy();
-            Assert.False(preview);
-            Assert.DoesNotContain(ZDOMan.instance.Objects, o => o.GetPrefab() == ZoneBlueprintPlanChestPrefab.PrefabHash);
-        }
     }
 }

@@ -26,7 +26,7 @@ namespace Homestead.Tests
             return (price, purchase, payout);
         }
 
-        private static bool Confirm(TestWorld world, Container chest)
+        internal static bool Confirm(TestWorld world, Container chest)
         {
             Input.Press(KeyCode.G);
             try { return chest.Interact(world.Player, false, false); }
@@ -41,7 +41,8 @@ namespace Homestead.Tests
             using var world = new TestWorld();
             var (price, purchase, _) = OpenStore(world);
             ZDO zdo = price.GetComponent<ZNetView>().GetZDO();
-            Assert.True(File.Exists(ZoneBlueprintStoreDraftRepository.DraftPath(zdo.GetString("hs_store_listing"))));
+            string draft = ZoneBlueprintStoreDraftRepository.DraftPath(zdo.GetString("hs_store_listing"));
+            Assert.True(File.Exists(draft));
             Assert.Equal(zdo.GetString("hs_store_offer"), purchase.GetComponent<ZNetView>().GetZDO().GetString("hs_store_offer"));
             world.Give("Wood", 1);
             purchase.StackAll();
@@ -51,7 +52,7 @@ namespace Homestead.Tests
             Assert.Contains("Missing: Wood x2, Stone x2", hover);
 
             ZNetScene.instance.Destroy(price.gameObject);
-            Assert.False(File.Exists(ZoneBlueprintStoreDraftRepository.DraftPath(zdo.GetString("hs_store_listing"))));
+            Assert.False(File.Exists(draft));
         }
 
         // Stack All takes exactly the price and holds it apart; confirm moves it to the payout
@@ -105,20 +106,22 @@ namespace Homestead.Tests
             world.Give("Wood", 3); world.Give("Stone", 2);
             purchase.StackAll();
             ZDO zdo = purchase.GetComponent<ZNetView>().GetZDO();
-            ZoneBlueprintStorePurchaseAction.ExecuteConfirm(zdo.GetString("hs_store_listing"), world.Player.GetPlayerID() + 1, "Other", 0L, null,
-                out ZoneBlueprintStoreRpcEnvelope failure, zdo.GetString("hs_store_offer"), zdo.m_uid, Vector3.zero);
-            Assert.False(failure.Success);
+            var result = ZoneBlueprintStorePurchaseAction.ExecuteConfirm(zdo.GetString("hs_store_listing"), world.Player.GetPlayerID() + 1, "Other", 0L, null,
+                out _, zdo.GetString("hs_store_offer"), zdo.m_uid, Vector3.zero);
+            Assert.Equal("The offer has changed.", result.Message);
             Assert.Equal(0, payout.GetInventory().NrOfItems());
+            Assert.Empty(ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries);
             Assert.False(zdo.GetBool("hs_store_confirmed"));
         }
 
-        // The payout chest refuses Stack All with a message and keeps what it holds.
+        // The payout chest refuses Stack All with a message, even of an item that it holds.
         [Fact]
         public void PayoutChestRefusesDeposits()
         {
             using var world = new TestWorld();
             Container payout = TestWorld.Place(Payout, Vector3.one);
             world.Give("Wood", 4);
+            payout.GetInventory().AddItem(world.Player.GetInventory().GetAllItems()[0].Clone());
             payout.StackAll();
             Assert.Equal(4, world.Count(world.Player.GetInventory(), "Wood"));
             Assert.Contains("Payout chests only give out.", world.Player.m_messages);
