@@ -3,8 +3,9 @@
 // frames until stopped. Lines typed on its input go to the game's console (e.g. "hs_plan hut").
 // The player's hands are console commands too: "give <item> <amount>", "place <prefab> <x> <z>",
 // "move <x> <z>", and on the nearest container "use", "use confirm" (with the confirm hotkey held),
-// "stackall" (with a chest open, its Stack All button), "hover" and "remove" (as the hammer removes a piece); "takeall" empties the open chest
-// into the player and "close" closes it. The inventory screen prints what it shows as that changes.
+// "stackall" (with a chest open, its Stack All button), "hover" and "remove" (as the hammer removes
+// a piece); "takeall" empties the open chest into the player and "close" closes it. The inventory
+// screen prints what it shows as that changes.
 // With "craftfrom" after them, the stand-in CraftFrom add-on is installed, registered as BepInEx
 // registers a plug-in loaded before this one.
 // Usage: HomesteadExample host|client [address] [port] [craftfrom]   (default 127.0.0.1 2456)

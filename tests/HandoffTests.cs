@@ -16,6 +16,24 @@ namespace Homestead.Tests
             Assert.True(Terminal.instance.TryRunCommand("hs_price hut " + price));
         }
 
+        /// <summary>
+        /// The host prices "hut" at 3 wood and 2 stone; the client's purchase chest beside it takes
+        /// 3 wood and the given stone, and the client confirms it. Returns the payout chest.
+        /// </summary>
+        private static Container ClientConfirms(TestWorld world, int stone)
+        {
+            Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
+            Price(world, "Wood:3 Stone:2");
+            world.StartClient();
+            Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
+            world.Client("place piece_chest_blueprint_store_purchase 2 0");
+            Assert.True(TestWorld.RunUntil(() => Purchase()?.GetString("hs_store_listing").Length > 0));
+            world.Client("give Wood 3"); world.Client("give Stone " + stone); world.Client("stackall");
+            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_paid").Length > 0), world.ClientLog);
+            world.Client("use confirm");
+            return payout;
+        }
+
         private static ZDO Purchase() => ZDOMan.instance.Objects.FirstOrDefault(o => o.GetPrefab() == ZoneBlueprintStoreChestPrefab.PurchasePrefabHash);
 
         // The host prices "hut"; the client's purchase chest is paid and confirmed on the client,
@@ -25,15 +43,7 @@ namespace Homestead.Tests
         public void ClientPurchaseIsConfirmedByTheHostAndDelivered()
         {
             using var world = new TestWorld();
-            Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
-            Price(world, "Wood:3 Stone:2");
-            world.StartClient();
-            Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
-            world.Client("place piece_chest_blueprint_store_purchase 2 0");
-            Assert.True(TestWorld.RunUntil(() => Purchase()?.GetString("hs_store_listing").Length > 0));
-            world.Client("give Wood 3"); world.Client("give Stone 2"); world.Client("stackall");
-            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_paid").Length > 0), world.ClientLog);
-            world.Client("use confirm");
+            Container payout = ClientConfirms(world, 2);
 
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("The blueprint is bought.")), world.ClientLog);
             Assert.Equal(ZNet.GetUID(), Purchase().GetOwner());
@@ -50,15 +60,7 @@ namespace Homestead.Tests
         public void RefusedPurchaseIsConfirmedOnTheSecondTry()
         {
             using var world = new TestWorld();
-            Container payout = TestWorld.Place("piece_chest_blackmetal_blueprint_store_payout", new Vector3(6, 0, 0));
-            Price(world, "Wood:3 Stone:2");
-            world.StartClient();
-            Assert.True(TestWorld.RunUntil(() => ZNet.instance.GetPeers().Count == 1));
-            world.Client("place piece_chest_blueprint_store_purchase 2 0");
-            Assert.True(TestWorld.RunUntil(() => Purchase()?.GetString("hs_store_listing").Length > 0));
-            world.Client("give Wood 3"); world.Client("give Stone 1"); world.Client("stackall");
-            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_paid").Length > 0), world.ClientLog);
-            world.Client("use confirm");
+            Container payout = ClientConfirms(world, 1);
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("The price is not paid in full.")), world.ClientLog);
             Assert.Equal(ZNet.GetUID(), Purchase().GetOwner());
 
