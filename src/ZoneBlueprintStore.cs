@@ -191,6 +191,7 @@ namespace Homestead
             zdo.Set("hs_store_blueprint_name", blueprint);
             zdo.Set("hs_store_blueprint_file", storedFile);
             zdo.Set("hs_store_price_payload", priceYaml);
+            zdo.Set("hs_store_blueprint_payload", HomesteadYaml.Serialize(file));
             return true;
         }
 
@@ -344,6 +345,10 @@ namespace Homestead
             // client must be able to answer, before anything changes.
             if (key.Length == 0 && !ZoneBlueprintPurchaseDelivery.CanRecover(peerUid)) key = "hs_blueprint_confirmation_incomplete";
             if (key.Length == 0 && peerUid != 0L && !ZoneBlueprintPurchaseHandoff.CanDeliverOutcome(result)) key = "hs_blueprint_confirmation_incomplete";
+            // The listed blueprint travels with the price chest; the host keeps it for the receipt.
+            string payload = price?.GetString("hs_store_blueprint_payload") ?? "", folder = ZoneBlueprintStoreDraftRepository.StoreFolder;
+            try { if (key.Length == 0 && payload.Length != 0) { Directory.CreateDirectory(folder); File.WriteAllText(Path.Combine(folder, Path.GetFileName(receipt.BlueprintFile)), payload); } }
+            catch (Exception) { key = "hs_blueprint_confirmation_incomplete"; }
             ZoneBlueprintStoreCatalog catalog = key.Length == 0 ? ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit() : null;
             catalog?.PendingDeliveries.Add(receipt);
             if (key.Length != 0 || !ZoneBlueprintStoreDraftRepository.TrySaveCatalogImmediate(catalog, out _))
@@ -352,6 +357,8 @@ namespace Homestead
                 response.Message = failure.Message;
                 return response;
             }
+            // A container saves its items only on its owner, so the host holds the payout chest first.
+            payout.SetOwner(ZNet.GetUID());
             foreach (var item in paid)
             {
                 ItemDrop.ItemData data = ObjectDB.instance.GetItemPrefab(item.Key).GetComponent<ItemDrop>().m_itemData.Clone();

@@ -107,6 +107,33 @@ namespace Homestead.Tests
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("A paid blueprint purchase was recovered.")));
         }
     
+        // A listing priced on a client is bought on the host: the host keeps the blueprint that came
+        // with the price chest and delivers it, and holds the client's payout chest to add the payment.
+        [Fact]
+        public void ListingPricedOnAClientIsDeliveredAndPaidOut()
+        {
+            using var world = new TestWorld();
+            string blueprints = Path.Combine(world.ClientFolder, "BepInEx", "config", "Homestead", "blueprints");
+            Directory.CreateDirectory(blueprints);
+            File.WriteAllText(Path.Combine(blueprints, "hut.yaml"), HomesteadYaml.Serialize(new ZoneBlueprintFile { Name = "hut" }));
+            world.StartClient();
+            world.Client("move 5 0"); world.Client("place piece_chest_barrel_blueprint_store_price 5 0");
+            world.Client("place piece_chest_blackmetal_blueprint_store_payout 6 0");
+            world.Client("use"); world.Client("hs_price hut Wood:2 Stone:1"); world.Client("close");
+            Assert.True(TestWorld.RunUntil(() => ZDOMan.instance.Objects.Any(o => o.GetPrefab() == ZoneBlueprintStoreChestPrefab.PricePrefabHash
+                && o.GetString("hs_store_offer").Length > 0) && ZDOMan.instance.Objects.Any(o => o.GetPrefab() == ZoneBlueprintStoreChestPrefab.PayoutPrefabHash)), world.ClientLog);
+            Container purchase = TestWorld.Place("piece_chest_blueprint_store_purchase", new Vector3(3, 0, 0));
+            Assert.True(TestWorld.RunUntil(() => Purchase().GetString("hs_store_listing").Length > 0));
+            world.Give("Wood", 2); world.Give("Stone", 1);
+            purchase.StackAll();
+            Assert.True(StoreChestTests.Confirm(world, purchase));
+            Assert.Contains("The blueprint is bought.", world.Player.m_messages);
+            Assert.True(TestWorld.RunUntil(() => File.Exists(Path.Combine(ZoneBlueprintCommands.BlueprintFolder, "hut.yaml")), 30f));
+
+            world.Client("move 6 0"); world.Client("use");
+            Assert.True(TestWorld.RunUntil(() => world.ClientSaid("store_payout: Wood x2, Stone x1")), world.ClientLog);
+        }
+
         // While its hand-off is under way on a client, a purchase chest takes no payment, cannot be
         // opened and its view does not count as owned.
         [Fact]
