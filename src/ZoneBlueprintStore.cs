@@ -184,14 +184,14 @@ namespace Homestead
             string listing = zdo.GetString("hs_store_listing");
             if (listing.Length == 0) listing = Guid.NewGuid().ToString("N");
             string priceYaml = HomesteadYaml.Serialize(price);
-            string storedFile = listing + ".yaml";
-            if (!ZoneBlueprintStoreDraftRepository.TrySaveDraft(listing, storedFile, file, priceYaml, out message)) return false;
+            string storedFile = listing + ".yaml", blueprintYaml = HomesteadYaml.Serialize(file);
+            if (!ZoneBlueprintStoreDraftRepository.TrySaveDraft(listing, storedFile, file.Name, blueprintYaml, priceYaml, out message)) return false;
             zdo.Set("hs_store_listing", listing);
             zdo.Set("hs_store_offer", Guid.NewGuid().ToString("N"));
             zdo.Set("hs_store_blueprint_name", blueprint);
             zdo.Set("hs_store_blueprint_file", storedFile);
             zdo.Set("hs_store_price_payload", priceYaml);
-            zdo.Set("hs_store_blueprint_payload", HomesteadYaml.Serialize(file));
+            zdo.Set("hs_store_blueprint_payload", blueprintYaml);
             return true;
         }
 
@@ -346,8 +346,8 @@ namespace Homestead
             if (key.Length == 0 && !ZoneBlueprintPurchaseDelivery.CanRecover(peerUid)) key = "hs_blueprint_confirmation_incomplete";
             if (key.Length == 0 && peerUid != 0L && !ZoneBlueprintPurchaseHandoff.CanDeliverOutcome(result)) key = "hs_blueprint_confirmation_incomplete";
             // The listed blueprint travels with the price chest; the host keeps it for the receipt.
-            string payload = price?.GetString("hs_store_blueprint_payload") ?? "", folder = ZoneBlueprintStoreDraftRepository.StoreFolder;
-            try { if (key.Length == 0 && payload.Length != 0) { Directory.CreateDirectory(folder); File.WriteAllText(Path.Combine(folder, Path.GetFileName(receipt.BlueprintFile)), payload); } }
+            string payload = price?.GetString("hs_store_blueprint_payload") ?? "";
+            try { if (key.Length == 0 && payload.Length != 0) ZoneBlueprintStoreDraftRepository.SaveBlueprintFile(receipt.BlueprintFile, payload); }
             catch (Exception) { key = "hs_blueprint_confirmation_incomplete"; }
             ZoneBlueprintStoreCatalog catalog = key.Length == 0 ? ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit() : null;
             catalog?.PendingDeliveries.Add(receipt);

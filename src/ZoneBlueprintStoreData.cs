@@ -122,14 +122,14 @@ namespace Homestead
         }
 
         /// <summary>Copies the blueprint into the store and writes the listing's draft.</summary>
-        internal static bool TrySaveDraft(string listing, string storedFile, ZoneBlueprintFile blueprint, string price, out string failure)
+        internal static bool TrySaveDraft(string listing, string storedFile, string name, string blueprintYaml, string price, out string failure)
         {
             try
             {
+                SaveBlueprintFile(storedFile, blueprintYaml);
                 Directory.CreateDirectory(Path.Combine(StoreFolder, "drafts"));
-                File.WriteAllText(Path.Combine(StoreFolder, storedFile), HomesteadYaml.Serialize(blueprint));
                 File.WriteAllText(DraftPath(listing), HomesteadYaml.Serialize(new Dictionary<string, string>
-                    { ["Listing"] = listing, ["Blueprint"] = blueprint.Name, ["File"] = storedFile, ["Price"] = price }));
+                    { ["Listing"] = listing, ["Blueprint"] = name, ["File"] = storedFile, ["Price"] = price }));
                 failure = "";
                 return true;
             }
@@ -138,6 +138,13 @@ namespace Homestead
                 failure = "Could not save the store draft: " + ex.Message;
                 return false;
             }
+        }
+
+        /// <summary>Writes a blueprint's YAML into the store under the stored file's name.</summary>
+        internal static void SaveBlueprintFile(string storedFile, string blueprintYaml)
+        {
+            Directory.CreateDirectory(StoreFolder);
+            File.WriteAllText(Path.Combine(StoreFolder, Path.GetFileName(storedFile)), blueprintYaml);
         }
 
         internal static void DeleteDraft(string listing)

@@ -49,7 +49,7 @@ namespace Homestead.Tests
             Assert.Equal(ZNet.GetUID(), Purchase().GetOwner());
             Assert.True(Purchase().GetBool("hs_store_confirmed"));
             Assert.Equal(3, world.Count(payout.GetInventory(), "Wood"));
-            string file = Path.Combine(world.ClientFolder, "BepInEx", "config", "Homestead", "blueprints", "hut.yaml");
+            string file = Path.Combine(world.ClientBlueprintFolder, "hut.yaml");
             Assert.True(TestWorld.RunUntil(() => File.Exists(file) && ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Count == 0, 30f));
             Assert.Equal("hut", HomesteadYaml.Deserialize<ZoneBlueprintFile>(File.ReadAllText(file)).Name);
         }
@@ -99,9 +99,8 @@ namespace Homestead.Tests
                 Assert.True(ZoneBlueprintStoreDraftRepository.TrySaveCatalogImmediate(catalog, out _));
                 return true;
             }));
-            string folder = Path.Combine(world.ClientFolder, "BepInEx", "config", "Homestead", "blueprints");
             Assert.True(TestWorld.RunUntil(() => ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Count == 2, 30f), world.ClientLog);
-            Assert.Equal(new[] { "tower.yaml" }, Directory.GetFiles(folder).Select(Path.GetFileName).ToArray());
+            Assert.Equal(new[] { "tower.yaml" }, Directory.GetFiles(world.ClientBlueprintFolder).Select(Path.GetFileName).ToArray());
             Assert.Equal(new[] { "otherworld", "otherplayer" },
                 ZoneBlueprintStoreDraftRepository.LoadCatalogForEdit().PendingDeliveries.Select(r => r.Name).ToArray());
             Assert.True(TestWorld.RunUntil(() => world.ClientSaid("A paid blueprint purchase was recovered.")));
@@ -113,9 +112,8 @@ namespace Homestead.Tests
         public void ListingPricedOnAClientIsDeliveredAndPaidOut()
         {
             using var world = new TestWorld();
-            string blueprints = Path.Combine(world.ClientFolder, "BepInEx", "config", "Homestead", "blueprints");
-            Directory.CreateDirectory(blueprints);
-            File.WriteAllText(Path.Combine(blueprints, "hut.yaml"), HomesteadYaml.Serialize(new ZoneBlueprintFile { Name = "hut" }));
+            Directory.CreateDirectory(world.ClientBlueprintFolder);
+            File.WriteAllText(Path.Combine(world.ClientBlueprintFolder, "hut.yaml"), HomesteadYaml.Serialize(new ZoneBlueprintFile { Name = "hut" }));
             world.StartClient();
             world.Client("move 5 0"); world.Client("place piece_chest_barrel_blueprint_store_price 5 0");
             world.Client("place piece_chest_blackmetal_blueprint_store_payout 6 0");

@@ -81,6 +81,7 @@ namespace Homestead.Tests
 
         /// <summary>The client's folder; its BepInEx config lies under it.</summary>
         internal string ClientFolder => Path.Combine(Folder, "client");
+        internal string ClientBlueprintFolder => Path.Combine(ClientFolder, "BepInEx", "config", "Homestead", "blueprints");
         private readonly System.Collections.Concurrent.ConcurrentQueue<string> _clientOutput = new System.Collections.Concurrent.ConcurrentQueue<string>();
 
         /// <summary>Starts the example as a client (or host) in its own process, in its own folder.</summary>
