@@ -362,15 +362,15 @@ internal static class ZoneBlueprintPurchaseHandoff
             state = ZDOMan.instance.GetZDO(id);
             // When the request's player id is not the peer's current character, nothing is
             // applied. If the chest still belongs to this buyer, the payload is checked as a
-            // cancellation and a failure flagged cancelledBeforeApply is returned with the chest's
-            // current owner.
+            // cancellation. Either way a failure flagged cancelledBeforeApply is returned with the
+            // chest's current owner, so the client stops resending and unfreezes the chest.
             if (playerId != peer.m_characterID)
             {
-                if (state is null || state.GetPrefab() != ZoneBlueprintStoreChestPrefab.PurchasePrefabHash
-                    || state.GetLong("hs_store_buyer", 0) != buyer
-                    || ZoneBlueprintChestLifecycle.GetOwnerPlatformId(state) != platform) return;
-                ValidatePayload(state, payload, buyer, true);
-                Complete(peer, nonce, hash, buyer, id, state.GetOwner(), state.OwnerRevision,
+                if (state is not null && state.GetPrefab() == ZoneBlueprintStoreChestPrefab.PurchasePrefabHash
+                    && state.GetLong("hs_store_buyer", 0) == buyer
+                    && ZoneBlueprintChestLifecycle.GetOwnerPlatformId(state) == platform)
+                    ValidatePayload(state, payload, buyer, true);
+                Complete(peer, nonce, hash, buyer, id, state?.GetOwner() ?? 0, state?.OwnerRevision ?? (ushort)0,
                     ZoneBlueprintStoreDtos.Fail("confirm", HomesteadLocalization.Text("hs_blueprint_confirmation_incomplete")), true);
                 return;
             }
