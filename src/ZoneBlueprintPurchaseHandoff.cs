@@ -255,21 +255,21 @@ internal static class ZoneBlueprintPurchaseHandoff
         // chest ZDO and the player must be allowed to deposit. The chest must not be busy, blocked
         // or frozen, and its owner revision must still be able to grow.
         if (!ZNet.instance || ZNet.instance.IsServer() || chest == null || player == null || _client != null
-            || CraftFromCompat.IsBusy(chest) || CraftFromCompat.IsBlocked(chest) || !chest.TryGetZdo(out var id) || !id.IsOwner()
-            || id.OwnerRevision == ushort.MaxValue || IsFrozen(id)
+            || CraftFromCompat.IsBusy(chest) || CraftFromCompat.IsBlocked(chest) || !chest.TryGetZdo(out var state) || !state.IsOwner()
+            || state.OwnerRevision == ushort.MaxValue || IsFrozen(state)
             || !CraftFromCompat.CanDeposit(chest.GetComponent<Container>(), player.GetPlayerID())) return false;
 
         try
         {
             var container = chest.GetComponent<Container>();
             // The chest must be closed, not flagged as in use, and empty.
-            if (container.IsInUse() || id.GetInt(ZDOVars.s_inUse, 0) != 0
+            if (container.IsInUse() || state.GetInt(ZDOVars.s_inUse, 0) != 0
                 || container.GetInventory().NrOfItems() != 0) return false;
 
             // Flushes the container's inventory into its ZDO so the snapshot reflects the current
             // contents.
             Save(container);
-            var payload = Snapshot(id);
+            var payload = Snapshot(state);
             // An oversized snapshot is refused before anything is frozen.
             if (payload.Length > MaxSnapshotBytes) return false;
             var nonce = Guid.NewGuid().ToString("N");
@@ -277,13 +277,13 @@ internal static class ZoneBlueprintPurchaseHandoff
             // revision, data revision, position and then the length-prefixed payload, which comes
             // last.
             var package = new ZPackage(); package.Write(nonce); package.Write(ZNet.instance.GetWorldUID());
-            package.Write(id.m_uid); package.Write(player.GetZDOID()); package.Write(id.OwnerRevision);
-            package.Write(id.DataRevision); package.Write(id.GetPosition()); package.Write(payload);
+            package.Write(state.m_uid); package.Write(player.GetZDOID()); package.Write(state.OwnerRevision);
+            package.Write(state.DataRevision); package.Write(state.GetPosition()); package.Write(payload);
             // Hash covers the exact packet bytes. The host hashes the same bytes, and the response
             // must echo this value to be accepted.
-            _client = new ClientRequest { Nonce = nonce, Hash = Hash(package.GetArray()), Chest = id.m_uid,
-                Generation = id.OwnerRevision, World = ZNet.instance.GetWorldUID(), Packet = package.GetArray() };
-            Frozen.Add(id.m_uid);
+            _client = new ClientRequest { Nonce = nonce, Hash = Hash(package.GetArray()), Chest = state.m_uid,
+                Generation = state.OwnerRevision, World = ZNet.instance.GetWorldUID(), Packet = package.GetArray() };
+            Frozen.Add(state.m_uid);
             Update();
             return true;
         }
@@ -315,9 +315,9 @@ internal static class ZoneBlueprintPurchaseHandoff
         // These flags record how far the apply got, so the catch and finally blocks undo only what
         // was actually done.
         var leaseInstalled = false;
-        var applying = false;
+        var applied = false;
         var processing = false;
-        ushort owner = 0;
+        ushort generation = 0;
         ZoneBlueprintStoreRpcEnvelope? failure = null;
         try
         {
@@ -408,8 +408,8 @@ internal static class ZoneBlueprintPurchaseHandoff
             Dirty(state);
             // From this point the new data and ownership stand, and the catch block no longer
             // restores the old data.
-            applying = true;
-            owner = state.OwnerRevision;
+            applied = true;
+            generation = state.OwnerRevision;
             if (!CraftFromCompat.AcceptHandoff(state, peer, expected, payload)) throw new InvalidOperationException("Purchase ownership proof could not be reconciled.");
             var view = ZNetScene.instance.FindInstance(state);
             var container = view ? view!.GetComponent<Container>() : null;
@@ -430,7 +430,7 @@ internal static class ZoneBlueprintPurchaseHandoff
             // While this is set, CanDeliverOutcome can build the final packet with the host as
             // owner and the new generation.
             _preparing = new Preparation { Nonce = nonce, Hash = hash, Chest = id,
-                Owner = ZNet.GetUID(), Generation = owner };
+                Owner = ZNet.GetUID(), Generation = generation };
             var result = ZoneBlueprintStorePurchaseAction.ExecuteConfirm(listing, buyer, buyerName,
                 peer.m_uid, null, out failure, expectedOffer, id, player.GetPosition());
             // The client learns the host's uid as owner and generation expected + 1.
@@ -443,10 +443,10 @@ internal static class ZoneBlueprintPurchaseHandoff
             // A failure envelope from the confirm is reported with the host as owner. Otherwise
             // the old data is restored if ownership was not yet taken, and a generic failure
             // reports whoever owns the chest now.
-            if (failure != null) Complete(peer, nonce, hash, buyer, id, ZNet.GetUID(), owner, failure);
+            if (failure != null) Complete(peer, nonce, hash, buyer, id, ZNet.GetUID(), generation, failure);
             else
             {
-                if (!applying && state != null && previous != null)
+                if (!applied && state != null && previous != null)
                 {
                     try { Replace(state, previous); Dirty(state); }
                     catch (Exception restore) { HomesteadPlugin.HomesteadLogger.LogError($"Purchase handoff restore failed: {restore}"); }
@@ -553,19 +553,19 @@ internal static class ZoneBlueprintPurchaseHandoff
             if (!cancelledBeforeApply && generation < _client.Generation) return;
             var result = HomesteadYaml.Deserialize<ZoneBlueprintStoreRpcEnvelope>(packet.ReadString());
             result.BlueprintPayload = packet.ReadByteArray();
-            var prepared = ZDOMan.instance.GetZDO(id);
+            var state = ZDOMan.instance.GetZDO(id);
             // Adopts the reported owner and generation when they are not older than the local
             // ones. OwnerWrites lets the write past the freeze.
-            if (prepared != null && generation >= prepared.OwnerRevision && owner != 0)
+            if (state != null && generation >= state.OwnerRevision && owner != 0)
             {
                 OwnerWrites.Add(id);
-                try { prepared.SetOwner(owner); prepared.OwnerRevision = generation; }
+                try { state.SetOwner(owner); state.OwnerRevision = generation; }
                 finally { OwnerWrites.Remove(id); }
             }
             // A non-cancelled answer is not final while this client still owns the chest at a
             // generation other than its starting one; the request stays pending and keeps
             // resending.
-            if (!cancelledBeforeApply && prepared != null && prepared.IsOwner()
+            if (!cancelledBeforeApply && state != null && state.IsOwner()
                 && generation != _client.Generation)
                 return;
             // Final answer: clears the request, lifts the client's freeze and passes the result
