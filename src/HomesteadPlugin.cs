@@ -49,13 +49,6 @@ namespace Homestead
         }
     }
 
-    /// <summary>
-    /// Only ZoneBlueprintChest.cs imports it, statically; it declares nothing that file uses.
-    /// </summary>
-    internal static class HomeManager
-    {
-    }
-
     internal static class BlueprintConfig
     {
         private static ConfigEntry<KeyboardShortcut> _chestConfirmHotkey;

@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static Homestead.HomeManager;
 using static Homestead.HomesteadPlugin;
 
 namespace Homestead
