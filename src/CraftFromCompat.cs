@@ -165,7 +165,7 @@ namespace Homestead
             // Purchase chests take materials only in buy mode, before confirmation, from the
             // recorded buyer, and only once a listing is chosen. Every other prefab returns false
             // here, including the price and payout chests named in the policy.
-            return zdo.GetPrefab() == "piece_chest_blueprint_store_purchase".GetStableHashCode() &&
+            return zdo.GetPrefab() == ZoneBlueprintStoreChestPrefab.PurchasePrefabHash &&
                 zdo.GetString("hs_store_mode") == "buy" &&
                 !zdo.GetBool("hs_store_confirmed") &&
                 zdo.GetLong("hs_store_buyer") == playerId &&
