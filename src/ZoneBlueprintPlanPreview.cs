@@ -259,12 +259,12 @@ namespace Homestead
                 if (!stateChanged && (ownerReady || !mergeChanged)) continue;
                 // True only for a pending-to-ready change, which restores the originals; a first
                 // Refresh that finds an entry ready leaves its untouched materials as they are.
-                bool onlyExactGhostSwap = ownerReady && entry.Ready == false;
+                bool restoreOriginals = ownerReady && entry.Ready == false;
                 entry.Ready = ownerReady;
 
                 foreach (Part part in entry.Parts)
                 {
-                    if (onlyExactGhostSwap)
+                    if (restoreOriginals)
                     {
                         part.Renderer.sharedMaterials = part.Materials;
                     }
